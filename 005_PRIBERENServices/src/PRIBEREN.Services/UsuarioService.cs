@@ -1,0 +1,13 @@
+using PRIBEREN.Data.Access;
+using PRIBEREN.Data.Context;
+using PRIBEREN.Data.Entities;
+using PRIBEREN.Security;
+using PRIBEREN.Security.Clases;
+using PRIBEREN.Services.Seguridad;
+using Microsoft.EntityFrameworkCore;
+
+namespace PRIBEREN.Services;
+public class UsuarioService
+{
+    public UsuarioService() { }
+}
