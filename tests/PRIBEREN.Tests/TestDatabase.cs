@@ -1,0 +1,44 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using PRIBEREN.Data.Context;
+
+namespace PRIBEREN.Tests;
+
+/// <summary>
+/// SQLite en memoria como sustituto de SQL Server para las pruebas: el modelo real de
+/// <see cref="PriberenDbContext"/>, con decimal como double (SQLite no suma ni compara decimal)
+/// y SYSUTCDATETIME() como función de la conexión.
+/// </summary>
+public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDisposable
+{
+    private readonly SqliteConnection _connection;
+    private readonly DbContextOptions<PriberenDbContext> _options;
+
+    public TestDatabase()
+    {
+        _connection = new SqliteConnection("DataSource=:memory:");
+        _connection.Open();
+        _connection.CreateFunction("SYSUTCDATETIME", () => DateTime.UtcNow);
+        _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection).Options;
+        using var context = CreateDbContext();
+        context.Database.EnsureCreated();
+    }
+
+    public PriberenDbContext CreateDbContext() => new SqliteDbContext(_options);
+
+    public void Dispose() => _connection.Dispose();
+
+    private sealed class SqliteDbContext : PriberenDbContext
+    {
+        public SqliteDbContext(DbContextOptions<PriberenDbContext> options) : base(options)
+        {
+        }
+
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
+            base.ConfigureConventions(configurationBuilder);
+            configurationBuilder.Properties<decimal>().HaveConversion<double>();
+            configurationBuilder.Properties<decimal?>().HaveConversion<double?>();
+        }
+    }
+}
