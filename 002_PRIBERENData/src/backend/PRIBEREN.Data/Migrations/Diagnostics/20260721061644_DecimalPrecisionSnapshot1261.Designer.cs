@@ -17,5 +17,15 @@ namespace PRIBEREN.Data.Migrations.Diagnostics
     [Migration("20260721061644_DecimalPrecisionSnapshot1261")]
     public partial class DecimalPrecisionSnapshot1261 : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.Sql("/* DecimalPrecisionSnapshot1261: decimal precision re-baseline; the schema does not change. */");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

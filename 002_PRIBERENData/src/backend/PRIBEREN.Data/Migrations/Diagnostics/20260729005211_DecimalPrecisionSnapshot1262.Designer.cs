@@ -17,5 +17,15 @@ namespace PRIBEREN.Data.Migrations.Diagnostics
     [Migration("20260729005211_DecimalPrecisionSnapshot1262")]
     public partial class DecimalPrecisionSnapshot1262 : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.Sql("/* DecimalPrecisionSnapshot1262: decimal precision re-baseline; the schema does not change. */");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }
