@@ -19,6 +19,8 @@ public partial class PriberenDbContext : DbContext
 
         ConfigureSeguridad(modelBuilder);
         ConfigureSistema(modelBuilder);
+        ConfigureLicencias(modelBuilder);
+        ConfigureConfiguracion(modelBuilder);
         ConfigureAcademico(modelBuilder);
         ConfigureAsistenciaCalificaciones(modelBuilder);
         ConfigureBiblioteca(modelBuilder);
@@ -32,6 +34,8 @@ public partial class PriberenDbContext : DbContext
 
     partial void ConfigureSeguridad(ModelBuilder modelBuilder);
     partial void ConfigureSistema(ModelBuilder modelBuilder);
+    partial void ConfigureLicencias(ModelBuilder modelBuilder);
+    partial void ConfigureConfiguracion(ModelBuilder modelBuilder);
     partial void ConfigureAcademico(ModelBuilder modelBuilder);
     partial void ConfigureAsistenciaCalificaciones(ModelBuilder modelBuilder);
     partial void ConfigureBiblioteca(ModelBuilder modelBuilder);
