@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using PRIBEREN.Data.Context;
 
 namespace PRIBEREN.Tests;
@@ -14,12 +15,13 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
     private readonly SqliteConnection _connection;
     private readonly DbContextOptions<PriberenDbContext> _options;
 
-    public TestDatabase()
+    public TestDatabase(params IInterceptor[] interceptors)
     {
         _connection = new SqliteConnection("DataSource=:memory:");
         _connection.Open();
         _connection.CreateFunction("SYSUTCDATETIME", () => DateTime.UtcNow);
-        _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection).Options;
+        _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection)
+            .AddInterceptors(interceptors).Options;
         using var context = CreateDbContext();
         context.Database.EnsureCreated();
     }
