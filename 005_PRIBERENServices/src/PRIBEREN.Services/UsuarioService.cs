@@ -2,7 +2,6 @@ using PRIBEREN.Data.Access;
 using PRIBEREN.Data.Context;
 using PRIBEREN.Data.Entities;
 using PRIBEREN.Security;
-using PRIBEREN.Security.Clases;
 using PRIBEREN.Services.Seguridad;
 using Microsoft.EntityFrameworkCore;
 

@@ -162,7 +162,7 @@ public sealed class AuthenticationService
                     AuthenticationStatus.PasswordChangeRequired,
                     "Debe cambiar la contraseña inicial antes de entrar a PRIBEREN.",
                     authenticatedUser,
-                    passwordChangeTicket: ticket);
+                    PasswordChangeTicket: ticket);
             }
 
             AddAudit(
@@ -176,7 +176,7 @@ public sealed class AuthenticationService
             await transaction.CommitAsync(cancellationToken);
 
             return new AuthenticationResult(
-                AuthenticationStatus.Succeeded,
+                AuthenticationStatus.Success,
                 "Acceso autorizado.",
                 authenticatedUser);
         }

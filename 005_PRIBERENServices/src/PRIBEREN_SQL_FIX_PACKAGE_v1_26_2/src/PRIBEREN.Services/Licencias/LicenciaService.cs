@@ -202,7 +202,7 @@ COMMIT TRANSACTION;
 
             var validator = new LicenseValidator(key);
             var cryptoValidation = validator.Validate(estado.SerialActivado, ProductId, estado.EquipmentId,
-                new DateTimeOffset(estado.FechaServidorUtc, TimeSpan.Zero), LicenseValidationMode.StatePlusSignatureRecovery);
+                new DateTimeOffset(estado.FechaServidorUtc, TimeSpan.Zero), LicenseValidationMode.InstalledLicense);
             if (!cryptoValidation.IsValid || cryptoValidation.Payload is null)
                 return Bloquear(estado, "SERIAL_INVALID", cryptoValidation.Message);
 
@@ -269,7 +269,7 @@ COMMIT TRANSACTION;
         var identity = ObtenerIdentidadActual();
         var validator = new LicenseValidator(key);
         var validation = validator.Validate(serial, ProductId, identity.EquipmentId,
-            null, LicenseValidationMode.StatePlusSignatureRecovery);
+            null, LicenseValidationMode.InstalledLicense);
         if (!validation.IsValid || validation.Payload is null)
             return ResultadoActivacionDto.Error("SERIAL_INVALID", validation.Message);
 
@@ -293,7 +293,7 @@ COMMIT TRANSACTION;
         else
         {
             var firstActivation = validator.Validate(serial, ProductId, identity.EquipmentId,
-                new DateTimeOffset(serverNowUtc, TimeSpan.Zero), LicenseValidationMode.StateOrDeadlineOnly);
+                new DateTimeOffset(serverNowUtc, TimeSpan.Zero), LicenseValidationMode.Activation);
             if (!firstActivation.IsValid)
                 return ResultadoActivacionDto.Error("ACTIVATION_DEADLINE", firstActivation.Message);
 
@@ -353,7 +353,7 @@ COMMIT TRANSACTION;
 
         var validator = new LicenseValidator(key);
         var validation = validator.Validate(local.Serial, ProductId, local.EquipmentId, null,
-            LicenseValidationMode.StatePlusSignatureRecovery);
+            LicenseValidationMode.InstalledLicense);
         if (!validation.IsValid || validation.Payload is null || EsDemo(validation.Payload)) return false;
 
         var expectedExpiration = LicenseEntitlementPolicy.ResolveExpiration(validation.Payload, local.ActivatedAtUtc);
