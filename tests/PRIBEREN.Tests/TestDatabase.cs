@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -17,7 +18,7 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
 
     public TestDatabase(params IInterceptor[] interceptors)
     {
-        _connection = new SqliteConnection("DataSource=:memory:");
+        _connection = new ServerClockConnection("DataSource=:memory:");
         _connection.Open();
         _connection.CreateFunction("SYSUTCDATETIME", () => DateTime.UtcNow);
         _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection)
@@ -41,6 +42,24 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
             base.ConfigureConventions(configurationBuilder);
             configurationBuilder.Properties<decimal>().HaveConversion<double>();
             configurationBuilder.Properties<decimal?>().HaveConversion<double?>();
+        }
+    }
+
+    /// <summary>SQL Server devuelve SYSUTCDATETIME() a ExecuteScalar como DateTime; SQLite, como texto.</summary>
+    private sealed class ServerClockConnection(string connectionString) : SqliteConnection(connectionString)
+    {
+        public override SqliteCommand CreateCommand()
+            => new ServerClockCommand { Connection = this, Transaction = base.CreateCommand().Transaction };
+    }
+
+    private sealed class ServerClockCommand : SqliteCommand
+    {
+        public override object? ExecuteScalar()
+        {
+            var value = base.ExecuteScalar();
+            return value is string text && CommandText.StartsWith("SELECT SYSUTCDATETIME()", StringComparison.Ordinal)
+                ? DateTime.Parse(text, CultureInfo.InvariantCulture)
+                : value;
         }
     }
 }

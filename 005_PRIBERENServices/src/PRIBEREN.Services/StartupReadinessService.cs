@@ -1,6 +1,7 @@
 using PRIBEREN.Data.Context;
 using PRIBEREN.Security;
 using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
 using System.Data;
 using System.Data.Common;
 using System.Text.Json;

@@ -9,6 +9,7 @@ using PRIBEREN.Security;
 using RENTATRO.Licensing.Core;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace PRIBEREN.Services;
 
