@@ -1,5 +1,7 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using PRIBEREN.Data.Context;
 
 namespace PRIBEREN.Tests;
@@ -14,12 +16,13 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
     private readonly SqliteConnection _connection;
     private readonly DbContextOptions<PriberenDbContext> _options;
 
-    public TestDatabase()
+    public TestDatabase(params IInterceptor[] interceptors)
     {
-        _connection = new SqliteConnection("DataSource=:memory:");
+        _connection = new ServerClockConnection("DataSource=:memory:");
         _connection.Open();
         _connection.CreateFunction("SYSUTCDATETIME", () => DateTime.UtcNow);
-        _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection).Options;
+        _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection)
+            .AddInterceptors(interceptors).Options;
         using var context = CreateDbContext();
         context.Database.EnsureCreated();
     }
@@ -39,6 +42,24 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
             base.ConfigureConventions(configurationBuilder);
             configurationBuilder.Properties<decimal>().HaveConversion<double>();
             configurationBuilder.Properties<decimal?>().HaveConversion<double?>();
+        }
+    }
+
+    /// <summary>SQL Server devuelve SYSUTCDATETIME() a ExecuteScalar como DateTime; SQLite, como texto.</summary>
+    private sealed class ServerClockConnection(string connectionString) : SqliteConnection(connectionString)
+    {
+        public override SqliteCommand CreateCommand()
+            => new ServerClockCommand { Connection = this, Transaction = base.CreateCommand().Transaction };
+    }
+
+    private sealed class ServerClockCommand : SqliteCommand
+    {
+        public override object? ExecuteScalar()
+        {
+            var value = base.ExecuteScalar();
+            return value is string text && CommandText.StartsWith("SELECT SYSUTCDATETIME()", StringComparison.Ordinal)
+                ? DateTime.Parse(text, CultureInfo.InvariantCulture)
+                : value;
         }
     }
 }
