@@ -91,7 +91,7 @@ public partial class LoginWindow : Window
                 return;
             }
 
-            if (result.Status == AuthenticationStatus.Blocked)
+            if (result.Status == AuthenticationStatus.Locked)
             {
                 MessageBox.Show(result.Message, "Acceso bloqueado", MessageBoxButton.OK, MessageBoxImage.Warning);
                 TxtPassword.Clear();
@@ -215,8 +215,8 @@ public partial class LoginWindow : Window
             var access = await _accessService.EvaluateAsync();
             TxtAccessStatus.Text = access.Mode switch
             {
-                ApplicationAccessMode.FullLicense => "Licencia: Activa",
-                ApplicationAccessMode.Trial => $"Prueba integral: {access.TrialDaysRemaining} día(s)",
+                ApplicationAccessMode.Licensed => "Licencia: Activa",
+                ApplicationAccessMode.TrialActive => $"Prueba integral: {access.TrialDaysRemaining} día(s)",
                 ApplicationAccessMode.ReadOnly => "Licencia: Modo de sólo lectura",
                 _ => "Instalación pendiente"
             };

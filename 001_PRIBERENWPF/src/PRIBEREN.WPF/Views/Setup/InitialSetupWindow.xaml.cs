@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using PRIBEREN.Data;
 using PRIBEREN.Services;
-using PRIBEREN.Services.Academico;
-using PRIBEREN.Services.ConfiguracionInstitucional;
 using Microsoft.EntityFrameworkCore;
 
 namespace PRIBEREN.WPF.Views.Setup;
