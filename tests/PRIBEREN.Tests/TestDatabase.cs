@@ -7,7 +7,8 @@ namespace PRIBEREN.Tests;
 /// <summary>
 /// SQLite en memoria como sustituto de SQL Server para las pruebas: el modelo real de
 /// <see cref="PriberenDbContext"/>, con decimal como double (SQLite no suma ni compara decimal)
-/// y SYSUTCDATETIME() como función de la conexión.
+/// y SYSUTCDATETIME() / SYSDATETIME() como funciones de la conexión. La base se adjunta también
+/// con el nombre dbo, para que el SQL de los servicios (dbo.Tabla) llegue a las mismas tablas.
 /// </summary>
 public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDisposable
 {
@@ -16,9 +17,16 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
 
     public TestDatabase()
     {
-        _connection = new SqliteConnection("DataSource=:memory:");
+        var dataSource = $"file:/priberen-{Guid.NewGuid():N}?vfs=memdb";
+        _connection = new SqliteConnection("DataSource=" + dataSource);
         _connection.Open();
         _connection.CreateFunction("SYSUTCDATETIME", () => DateTime.UtcNow);
+        _connection.CreateFunction("SYSDATETIME", () => DateTime.Now);
+        using (var attach = _connection.CreateCommand())
+        {
+            attach.CommandText = $"ATTACH DATABASE '{dataSource}' AS dbo;";
+            attach.ExecuteNonQuery();
+        }
         _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection).Options;
         using var context = CreateDbContext();
         context.Database.EnsureCreated();
