@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using PRIBEREN.Data.Context;
 
 namespace PRIBEREN.Tests;
@@ -15,7 +16,7 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
     private readonly SqliteConnection _connection;
     private readonly DbContextOptions<PriberenDbContext> _options;
 
-    public TestDatabase()
+    public TestDatabase(params IInterceptor[] interceptors)
     {
         var dataSource = $"file:/priberen-{Guid.NewGuid():N}?vfs=memdb";
         _connection = new SqliteConnection("DataSource=" + dataSource);
@@ -27,7 +28,8 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
             attach.CommandText = $"ATTACH DATABASE '{dataSource}' AS dbo;";
             attach.ExecuteNonQuery();
         }
-        _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection).Options;
+        _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection)
+            .AddInterceptors(interceptors).Options;
         using var context = CreateDbContext();
         context.Database.EnsureCreated();
     }
