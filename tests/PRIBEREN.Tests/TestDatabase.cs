@@ -8,8 +8,8 @@ namespace PRIBEREN.Tests;
 /// <summary>
 /// SQLite en memoria como sustituto de SQL Server para las pruebas: el modelo real de
 /// <see cref="PriberenDbContext"/>, con decimal como double (SQLite no suma ni compara decimal)
-/// y SYSUTCDATETIME() / SYSDATETIME() como funciones de la conexión. La base se adjunta también
-/// con el nombre dbo, para que el SQL de los servicios (dbo.Tabla) llegue a las mismas tablas.
+/// y SYSUTCDATETIME() / SYSDATETIME() como funciones de la conexión; las tablas están en la base
+/// adjunta dbo, para que el SQL de los servicios (dbo.Tabla) llegue a ellas.
 /// </summary>
 public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDisposable
 {
@@ -18,20 +18,28 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
 
     public TestDatabase(params IInterceptor[] interceptors)
     {
-        var dataSource = $"file:/priberen-{Guid.NewGuid():N}?vfs=memdb";
-        _connection = new SqliteConnection("DataSource=" + dataSource);
+        // Las tablas viven en una base en memoria adjunta como dbo: el SQL de los servicios
+        // (dbo.Tabla) y el de EF (sin esquema) llegan a ellas por la misma conexión.
+        var dbo = $"file:/priberen-{Guid.NewGuid():N}?vfs=memdb";
+        _connection = new SqliteConnection("DataSource=file::memory:");
         _connection.Open();
         _connection.CreateFunction("SYSUTCDATETIME", () => DateTime.UtcNow);
         _connection.CreateFunction("SYSDATETIME", () => DateTime.Now);
         using (var attach = _connection.CreateCommand())
         {
-            attach.CommandText = $"ATTACH DATABASE '{dataSource}' AS dbo;";
+            attach.CommandText = $"ATTACH DATABASE '{dbo}' AS dbo;";
             attach.ExecuteNonQuery();
         }
+
+        using (var creator = new SqliteConnection("DataSource=" + dbo))
+        {
+            creator.Open();
+            using var context = new SqliteDbContext(new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(creator).Options);
+            context.Database.EnsureCreated();
+        }
+
         _options = new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(_connection)
             .AddInterceptors(interceptors).Options;
-        using var context = CreateDbContext();
-        context.Database.EnsureCreated();
     }
 
     public PriberenDbContext CreateDbContext() => new SqliteDbContext(_options);

@@ -1,5 +1,6 @@
 using PRIBEREN.Data.Access;
 using PRIBEREN.Services;
+using Xunit;
 using static PRIBEREN.Tests.RRHH.RRHHPersonalTests;
 
 namespace PRIBEREN.Tests.RRHH;

@@ -3,6 +3,7 @@ using PRIBEREN.Data.Context;
 using PRIBEREN.Data.Entities;
 using PRIBEREN.Security;
 using PRIBEREN.Services;
+using Xunit;
 
 namespace PRIBEREN.Tests.RRHH;
 
