@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -21,7 +22,7 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
         // Las tablas viven en una base en memoria adjunta como dbo: el SQL de los servicios
         // (dbo.Tabla) y el de EF (sin esquema) llegan a ellas por la misma conexión.
         var dbo = $"file:/priberen-{Guid.NewGuid():N}?vfs=memdb";
-        _connection = new SqliteConnection("DataSource=file::memory:");
+        _connection = new ServerClockConnection("DataSource=file::memory:;Pooling=False");
         _connection.Open();
         _connection.CreateFunction("SYSUTCDATETIME", () => DateTime.UtcNow);
         _connection.CreateFunction("SYSDATETIME", () => DateTime.Now);
@@ -31,7 +32,7 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
             attach.ExecuteNonQuery();
         }
 
-        using (var creator = new SqliteConnection("DataSource=" + dbo))
+        using (var creator = new SqliteConnection("DataSource=" + dbo + ";Pooling=False"))
         {
             creator.Open();
             using var context = new SqliteDbContext(new DbContextOptionsBuilder<PriberenDbContext>().UseSqlite(creator).Options);
@@ -57,6 +58,24 @@ public sealed class TestDatabase : IDbContextFactory<PriberenDbContext>, IDispos
             base.ConfigureConventions(configurationBuilder);
             configurationBuilder.Properties<decimal>().HaveConversion<double>();
             configurationBuilder.Properties<decimal?>().HaveConversion<double?>();
+        }
+    }
+
+    /// <summary>SQL Server devuelve SYSUTCDATETIME() a ExecuteScalar como DateTime; SQLite, como texto.</summary>
+    private sealed class ServerClockConnection(string connectionString) : SqliteConnection(connectionString)
+    {
+        public override SqliteCommand CreateCommand()
+            => new ServerClockCommand { Connection = this, Transaction = base.CreateCommand().Transaction };
+    }
+
+    private sealed class ServerClockCommand : SqliteCommand
+    {
+        public override object? ExecuteScalar()
+        {
+            var value = base.ExecuteScalar();
+            return value is string text && CommandText.StartsWith("SELECT SYSUTCDATETIME()", StringComparison.Ordinal)
+                ? DateTime.Parse(text, CultureInfo.InvariantCulture)
+                : value;
         }
     }
 }

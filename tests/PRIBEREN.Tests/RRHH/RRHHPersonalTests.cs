@@ -16,18 +16,20 @@ public class RRHHPersonalTests
         return sesion;
     }
 
-    internal static async Task<Empleado> CrearEmpleadoAsync(PriberenDbContext context, string cedula = "001-0000001-1")
+    /// <summary>Usuario 1 (el de la sesión, que firma la auditoría) y un empleado con su departamento y cargo.</summary>
+    internal static async Task<Empleado> CrearEmpleadoAsync(PriberenDbContext context)
     {
+        context.Usuarios.Add(new Usuario { NombreCompleto = "Recursos Humanos", UsuarioLogin = "rrhh", PasswordHash = "x" });
         var permisos = new PermissionService(Sesion());
         var guard = new WriteAccessGuard();
-        var departamento = await new DepartamentoService(context, guard, permisos).CrearAsync(new Departamento { Nombre = "Finanzas " + cedula });
+        var departamento = await new DepartamentoService(context, guard, permisos).CrearAsync(new Departamento { Nombre = "Finanzas" });
         var cargo = await new CargoService(context, guard, permisos)
             .CrearAsync(new Cargo { Nombre = "Contador", DepartamentoId = departamento.DepartamentoId, SalarioBase = 45000m });
         return await new EmpleadoService(context, guard, permisos).CrearAsync(new Empleado
         {
             Nombres = "Ana",
             Apellidos = "Pérez",
-            Cedula = cedula,
+            Cedula = "001-0000001-1",
             DepartamentoId = departamento.DepartamentoId,
             CargoId = cargo.CargoId,
             SalarioBase = 45000m
