@@ -1,0 +1,16 @@
+namespace PRIBEREN.Data.Entities;
+
+public class Egreso
+{
+    public int EgresoId { get; set; }
+    public string CodigoEgreso { get; set; } = string.Empty;
+    public string Concepto { get; set; } = string.Empty;
+    public string Categoria { get; set; } = string.Empty;
+    public DateTime Fecha { get; set; }
+    public decimal Monto { get; set; }
+    public string Estado { get; set; } = "Registrado";
+    public int? UsuarioId { get; set; }
+    public DateTime FechaRegistro { get; set; } = DateTime.UtcNow;
+    public DateTime? FechaAnulacionUtc { get; set; }
+    public string? MotivoAnulacion { get; set; }
+}
