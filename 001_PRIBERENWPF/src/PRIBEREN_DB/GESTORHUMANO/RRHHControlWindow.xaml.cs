@@ -342,7 +342,7 @@ public partial class RRHHControlWindow
         }
 
         var tipoPermiso = ComboTexto(CmbPermTipo);
-        var empleadoNombre = CmbPermEmpleado.SelectedItem?.ToString() ?? string.Empty;
+        var empleadoNombre = (CmbPermEmpleado.SelectedItem as RRHHEmpleadoComboDto)?.Nombre ?? CmbPermEmpleado.SelectedItem?.ToString() ?? string.Empty;
         var estado = ComboTexto(CmbPermEstado);
 
         var empleadoId = ObtenerEmpleadoSeleccionadoId(CmbPermEmpleado);
