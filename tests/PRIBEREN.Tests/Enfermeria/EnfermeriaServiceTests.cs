@@ -29,7 +29,7 @@ public class EnfermeriaServiceTests
 
         await servicio.GuardarAtencionAsync(new EnfermeriaAtencionDto
         {
-            Estudiante = "Luis Gómez", Motivo = "Dolor de cabeza", Diagnostico = "Cefalea leve", Fecha = hoy, Estado = "Atencion"
+            Estudiante = "Luis Gómez", Motivo = "Dolor de cabeza", Diagnostico = "Cefalea leve", Fecha = hoy, Estado = "Atención"
         });
         await servicio.GuardarMedicamentoAsync(new EnfermeriaMedicamentoDto { Nombre = "Paracetamol", Cantidad = 3, StockMinimo = 5, FechaVencimiento = hoy.AddMonths(6) });
         await servicio.GuardarMedicamentoAsync(new EnfermeriaMedicamentoDto { Nombre = "Ibuprofeno", Cantidad = 20, StockMinimo = 5, FechaVencimiento = hoy.AddDays(-1) });

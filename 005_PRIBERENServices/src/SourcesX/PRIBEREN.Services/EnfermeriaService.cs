@@ -519,7 +519,7 @@ public sealed class EnfermeriaService
     private static string NormalizeAttentionState(string? value)
     {
         var normalized = NursingIntegrityRules.RequireText(value, nameof(value), 30);
-        if (string.Equals(normalized, "Atencion", StringComparison.OrdinalIgnoreCase)) return "Atención";
+        if (string.Equals(normalized, "Atencion", StringComparison.OrdinalIgnoreCase) || string.Equals(normalized, "Atención", StringComparison.OrdinalIgnoreCase)) return "Atención";
         if (string.Equals(normalized, "Normal", StringComparison.OrdinalIgnoreCase)) return "Normal";
         if (string.Equals(normalized, "Emergencia", StringComparison.OrdinalIgnoreCase)) return "Emergencia";
         throw new ArgumentException("El estado de atención no es válido.", nameof(value));
