@@ -155,7 +155,7 @@ public class AsistenciaService
         var estudiante = await ObtenerEstudianteRequeridoAsync(dto.Codigo, (dto.Nombres + " " + dto.Apellidos).Trim());
         var curso = await ObtenerOCrearCursoAsync(dto.Curso);
 
-        await GuardarAsistenciaAsync(ExtraerId(dto.Codigo), estudiante, curso, fecha, dto.Estado, dto.Observacion);
+        await GuardarAsistenciaAsync(0, estudiante, curso, fecha, dto.Estado, dto.Observacion);
     }
 
     public async Task GuardarTardanzaAsync(AsistenciaTardanzaDto dto)

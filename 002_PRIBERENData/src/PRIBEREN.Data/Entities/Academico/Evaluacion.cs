@@ -12,4 +12,5 @@ public class Evaluacion
 
     public CursoMateria? CursoMateria { get; set; }
     public TipoEvaluacion? TipoEvaluacion { get; set; }
+    public ICollection<Calificacion> Calificaciones { get; set; } = new List<Calificacion>();
 }
