@@ -339,7 +339,7 @@ public partial class AsistenciaWindow : Window
             Nombres = nombreParts.Length > 0 ? nombreParts[0] : CmbRegistroEstudiante.Text.Trim(),
             Apellidos = nombreParts.Length > 1 ? string.Join(" ", nombreParts.Skip(1)) : "",
             Sexo = "N/D",
-            Curso = ComboTexto(CmbRegistroCurso),
+            Curso = CmbRegistroCurso.Text.Trim(),
             Telefono = "N/D",
             Estado = ComboTexto(CmbRegistroEstado),
             Correo = "N/D",
