@@ -7,6 +7,7 @@ using System.Windows;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using PRIBEREN.Data.Context;
 using PRIBEREN.Services;
 using PRIBEREN.WPF.Services;
 using PRIBEREN.WPF.Views.Activacion;
@@ -44,6 +45,8 @@ public partial class App : Application
             return;
         }
 
+        StartupReadinessReport? readiness = null;
+        ApplicationAccessState? access = null;
         try
         {
             AppHost = Host.CreateDefaultBuilder(e.Args)
@@ -68,14 +71,14 @@ public partial class App : Application
 
             using (var scope = CurrentServices.CreateScope())
             {
-                var readiness = await scope.ServiceProvider.GetRequiredService<StartupReadinessService>().ValidateAsync();
+                readiness = await scope.ServiceProvider.GetRequiredService<StartupReadinessService>().ValidateAsync();
                 foreach (var check in readiness.Checks)
                     StartupLogWriter.AppendStartup($"{check.Code} | {check.Name} | {(check.Passed ? "OK" : check.Severity.ToString())} | {check.Detail}");
                 if (!readiness.IsReady)
                     throw new StartupReadinessException(readiness);
             }
 
-            var access = await EvaluateAccessAsync();
+            access = await EvaluateAccessAsync();
             StartupLogWriter.AppendStartup($"Modo de acceso: {access.Mode} | {access.Message}");
             if (access.Mode == ApplicationAccessMode.SetupRequired)
             {
@@ -87,6 +90,9 @@ public partial class App : Application
                 }
                 access = await EvaluateAccessAsync();
             }
+
+            if (diagnosticsMode)
+                await WriteDiagnosticsAsync(readiness, access, null);
 
             var login = CreateLoginWindow();
             MainWindow = login;
@@ -100,9 +106,11 @@ public partial class App : Application
             StartupLogWriter.AppendStartup($"Arranque fallido | {incidentId} | {exception.GetType().Name}");
             var message = WindowsTrustDiagnostics.IsApplicationControlBlock(exception)
                 ? WindowsTrustDiagnostics.BuildUserMessage(incidentId)
-                : exception is StartupReadinessException readiness
-                    ? readiness.Message + $"\n\nCódigo de incidente: {incidentId}"
+                : exception is StartupReadinessException notReady
+                    ? notReady.Message + $"\n\nCódigo de incidente: {incidentId}"
                     : $"PRIBEREN no pudo iniciar. Revise {StartupLogWriter.LastErrorLogPath}.\n\nCódigo de incidente: {incidentId}";
+            if (diagnosticsMode)
+                await WriteDiagnosticsAsync(readiness, access, new StartupDiagnosticError(incidentId, exception.GetType().FullName ?? exception.GetType().Name, exception.Message, exception.StackTrace ?? string.Empty));
             MessageBox.Show(message, "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
         }
@@ -161,6 +169,12 @@ public partial class App : Application
         {
             // El registro operativo no debe bloquear la aplicación.
         }
+    }
+
+    private static async Task WriteDiagnosticsAsync(StartupReadinessReport? readiness, ApplicationAccessState? access, StartupDiagnosticError? error)
+    {
+        using var scope = AppHost?.Services.CreateScope();
+        await StartupDiagnosticsWriter.WriteAsync(scope?.ServiceProvider.GetService<PriberenDbContext>(), readiness, access, error);
     }
 
     private static async Task<ApplicationAccessState> EvaluateAccessAsync()
