@@ -5,7 +5,6 @@ using System.Text.Json;
 using PRIBEREN.Data;
 using PRIBEREN.Security;
 using RENTATRO.Licensing.Core;
-using LicensingProduct = RENTATRO.Licensing.Core.Product;
 
 namespace PRIBEREN.Services;
 

@@ -1,7 +1,3 @@
-using PRIBEREN.Application.Abstractions;
-using PRIBEREN.Core.Abstractions;
-using PRIBEREN.Core.Models;
-using PRIBEREN.Core.Support;
 using PRIBEREN.Data;
 using RENTATRO.Licensing.Core;
 using Microsoft.Data.SqlClient;
