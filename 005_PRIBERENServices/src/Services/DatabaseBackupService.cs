@@ -53,29 +53,6 @@ public sealed record DatabaseBackupManifest(
 }
 
 /// <summary>
-/// Estado de confianza del manifiesto acompañante de un respaldo.
-/// La prueba SQL es obligatoria; esta señal adicional detecta alteraciones del archivo
-/// o un manifiesto ausente/inválido sin debilitar la regla RU-26 de restauración SQL.
-/// </summary>
-public enum BackupManifestState
-{
-    /// <summary>
-    /// El manifiesto existe, coincide con el archivo y puede validarse totalmente.
-    /// </summary>
-    Valid,
-
-    /// <summary>
-    /// No existe manifiesto; puede tratarse de un .bak antiguo o de una copia sin metadatos.
-    /// </summary>
-    Missing,
-
-    /// <summary>
-    /// El manifiesto existe pero no corresponde al archivo o no cumple el contrato.
-    /// </summary>
-    Invalid
-}
-
-/// <summary>
 /// Archivo lógico incluido dentro de un respaldo SQL.
 /// </summary>
 /// <param name="LogicalName">Nombre lógico detectado por SQL Server.</param>
