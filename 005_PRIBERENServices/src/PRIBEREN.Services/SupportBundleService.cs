@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using PRIBEREN.Data.Context;
+using PRIBEREN.Data.Entities;
 using PRIBEREN.Security;
 
 namespace PRIBEREN.Services;
@@ -133,7 +134,10 @@ public sealed class SupportBundleService
         var databaseUtc = await _context.Database
             .SqlQueryRaw<DateTime>("SELECT SYSUTCDATETIME() AS [Value]")
             .SingleAsync(cancellationToken);
-        var migrations = (await _context.Database.GetAppliedMigrationsAsync(cancellationToken)).ToArray();
+        var schemaVersions = await _context.Set<EsquemaVersion>().AsNoTracking()
+            .OrderBy(version => version.FechaAplicacionUtc)
+            .Select(version => version.Version)
+            .ToArrayAsync(cancellationToken);
 
         var counts = new Dictionary<string, long>
         {
@@ -155,6 +159,6 @@ public sealed class SupportBundleService
             await _context.Database.CloseConnectionAsync();
         }
 
-        return new DatabaseSupportSnapshot(connection.DataSource, connection.Database, serverVersion, databaseUtc, migrations, counts);
+        return new DatabaseSupportSnapshot(connection.DataSource, connection.Database, serverVersion, databaseUtc, schemaVersions, counts);
     }
 }
