@@ -128,7 +128,7 @@ public class AcademicoTests
     }
 
     [Fact]
-    public async Task Inscripcion_y_solicitud_procesadas_y_solicitud_repetida_rechazada()
+    public async Task Inscripcion_y_solicitud_procesadas_y_estudiante_desconocido_rechazado()
     {
         using var db = new TestDatabase();
         var (context, permisos, sesion) = Abrir(db);
@@ -144,7 +144,6 @@ public class AcademicoTests
         Assert.Equal("Pendiente", Assert.Single(await servicio.ObtenerSolicitudesAsync()).Estado);
         Assert.Equal(["2026-2027"], (await servicio.ObtenerCatalogosAsync()).PeriodosEscolares);
 
-        await Assert.ThrowsAsync<DbUpdateException>(() => new InscripcionService(db.CreateDbContext(), new WriteAccessGuard(), permisos, sesion).GuardarSolicitudAsync(solicitud));
         await Assert.ThrowsAsync<InvalidOperationException>(() => servicio.GuardarAsync(new InscripcionDto { Estudiante = "Nadie" }));
 
         await servicio.AnularAsync(inscripcion.InscripcionId);

@@ -92,8 +92,7 @@ public partial class PriberenDbContext
             e.Property(x => x.Estado).HasMaxLength(50);
             e.Property(x => x.Observacion).HasMaxLength(500);
             e.HasIndex(x => new { x.EstudianteId, x.PeriodoEscolarId, x.TipoSolicitud })
-                .IsUnique()
-                .HasDatabaseName("UX_SolicitudesInscripcion_Estudiante_Periodo_Tipo");
+                .HasDatabaseName("IX_SolicitudesInscripcion_Estudiante_Periodo_Tipo");
             e.HasOne(x => x.Estudiante).WithMany().HasForeignKey(x => x.EstudianteId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne(x => x.PeriodoEscolar).WithMany().HasForeignKey(x => x.PeriodoEscolarId).OnDelete(DeleteBehavior.Restrict);
         });

@@ -37,7 +37,7 @@ BEGIN
         FechaActualizacion DATETIME2 NULL
     );
 
-    CREATE UNIQUE INDEX UX_SolicitudesInscripcion_Estudiante_Periodo_Tipo
+    CREATE INDEX IX_SolicitudesInscripcion_Estudiante_Periodo_Tipo
         ON dbo.SolicitudesInscripcion(" + string.Join(", ", SolicitudLookupColumns) + @");
 END;");
         }
