@@ -102,7 +102,7 @@ namespace PRIBEREN.WPF.Views.Configuracion
                     Nombre = p.Nombre,
                     FechaInicio = p.FechaInicio,
                     FechaFin = p.FechaFin,
-                    Estado = p.Estado
+                    Estado = p.Estado == "Proximo" ? "Próximo" : p.Estado
                 }));
                 _periodos = new ObservableCollection<AcademicoPeriodoItem>(dto.Periodos.Select(p => new AcademicoPeriodoItem
                 {
@@ -117,7 +117,7 @@ namespace PRIBEREN.WPF.Views.Configuracion
                 {
                     Codigo = n.Codigo,
                     Nombre = n.Nombre,
-                    Descripcion = n.Descripcion,
+                    Descripcion = n.Descripcion ?? string.Empty,
                     Estado = n.Estado
                 }));
                 _grados = new ObservableCollection<AcademicoGradoItem>(dto.Grados.Select(g => new AcademicoGradoItem
