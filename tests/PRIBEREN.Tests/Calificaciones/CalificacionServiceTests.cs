@@ -28,12 +28,6 @@ public class CalificacionServiceTests
     {
         using var db = new TestDatabase();
         using var context = db.CreateDbContext();
-        // Los catálogos de competencias, indicadores y escalas no están en el modelo: el servicio los lee con SQL propio.
-        context.Database.ExecuteSqlRaw("""
-            CREATE TABLE dbo.Calificaciones_Competencias (CompetenciaId INTEGER, Codigo TEXT, Nombre TEXT, Tipo TEXT, Area TEXT, Estado TEXT);
-            CREATE TABLE dbo.Calificaciones_Indicadores (IndicadorId INTEGER, Codigo TEXT, CompetenciaId INTEGER, Descripcion TEXT, Nivel TEXT);
-            CREATE TABLE dbo.Calificaciones_Escalas (EscalaId INTEGER, Codigo TEXT, Literal TEXT, Desde REAL, Hasta REAL, Resultado TEXT, Estado TEXT);
-            """);
         var service = CrearServicio(context, PermissionCodes.GradesManage);
 
         await service.GuardarEvaluacionAsync(new CalificacionEvaluacionDto { Titulo = "Parcial 1", Materia = "Matemática", Valor = 30, Fecha = new DateTime(2026, 10, 5), Estado = "Publicada" });
