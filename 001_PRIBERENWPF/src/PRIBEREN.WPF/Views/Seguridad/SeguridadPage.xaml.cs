@@ -294,7 +294,7 @@ namespace PRIBEREN.WPF.Views.Seguridad
                 modulo,
                 accion,
                 nivel,
-                detalle: detalle,
+                registroId: string.Empty, valorAnterior: string.Empty, valorNuevo: detalle, ipAddress: string.Empty,
                 equipo: Environment.MachineName);
 
             Auditorias.Insert(0, new AuditoriaSistemaView
