@@ -56,6 +56,8 @@ public partial class App : Application
                     configuration.AddJsonFile("appsettings.json", optional: false);
                     configuration.AddEnvironmentVariables("PRIBEREN_");
                 })
+                // Las pantallas toman servicios de ámbito directamente de App.CurrentServices.
+                .UseDefaultServiceProvider(options => options.ValidateScopes = false)
                 .ConfigureServices((context, services) =>
                 {
                     services.AddPriberenWpfServices(context.Configuration);
