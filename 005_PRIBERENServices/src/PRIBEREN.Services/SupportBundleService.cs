@@ -145,7 +145,13 @@ public sealed class SupportBundleService
             ["Roles"] = await _context.Roles.LongCountAsync(cancellationToken),
             ["AuditoriaSistema"] = await _context.AuditoriaSistema.LongCountAsync(cancellationToken),
             ["Notificaciones"] = await _context.Notificaciones.LongCountAsync(cancellationToken),
-            ["Configuraciones"] = await _context.Configuraciones.LongCountAsync(cancellationToken)
+            ["Configuraciones"] = await _context.Configuraciones.LongCountAsync(cancellationToken),
+            ["Estudiantes"] = await _context.Estudiantes.LongCountAsync(cancellationToken),
+            ["Docentes"] = await _context.Docentes.LongCountAsync(cancellationToken),
+            ["Empleados"] = await _context.Empleados.LongCountAsync(cancellationToken),
+            ["Facturas"] = await _context.Facturas.LongCountAsync(cancellationToken),
+            ["Pagos"] = await _context.Pagos.LongCountAsync(cancellationToken),
+            ["Nominas"] = await _context.Nominas.LongCountAsync(cancellationToken)
         };
 
         string serverVersion;
