@@ -1,7 +1,6 @@
 using PRIBEREN.Services;
 using PRIBEREN.WPF.Helpers;
 using PRIBEREN.WPF.Services;
-using PRIBEREN.WPF.ViewModels.RRHH;
 using System;
 using System.Collections;
 using System.Collections.Generic;
