@@ -54,4 +54,20 @@ public class GestionAcademicaTests
         var plan = Assert.Single((await servicio.ObtenerAsync()).Planes);
         Assert.Equal(("PLA-001", "Inactivo"), (plan.Codigo, plan.Estado));
     }
+
+    [Fact]
+    public async Task Escalas_nuevas_reciben_su_propio_codigo_y_se_desactivan()
+    {
+        using var db = new TestDatabase();
+        var servicio = Servicio(db);
+
+        await servicio.GuardarEscalaAsync(new GestionEscalaDto { Literal = "A", Desde = 90, Hasta = 100, Resultado = "Aprobado", Estado = "Activa" });
+        await servicio.GuardarEscalaAsync(new GestionEscalaDto { Literal = "F", Desde = 0, Hasta = 59, Resultado = "Reprobado", Estado = "Activa" });
+        var escalas = (await servicio.ObtenerAsync()).Escalas;
+        Assert.Equal(["A", "F"], escalas.Select(e => e.Literal));
+        Assert.Equal(2, escalas.Select(e => e.Codigo).Distinct().Count());
+
+        await servicio.DesactivarEscalaAsync(escalas[1].Codigo);
+        Assert.Equal(["Activa", "Inactiva"], (await servicio.ObtenerAsync()).Escalas.Select(e => e.Estado));
+    }
 }

@@ -306,9 +306,11 @@ public class GestionAcademicaService
         escala.Activo = dto.Estado.Equals("Activa", StringComparison.OrdinalIgnoreCase)
             || dto.Estado.Equals("Activo", StringComparison.OrdinalIgnoreCase);
 
+        await _context.SaveChangesAsync();
+        dto.Codigo = string.IsNullOrWhiteSpace(dto.Codigo) ? $"ESC-{escala.TipoEvaluacionId:000}" : dto.Codigo;
         await GuardarConfiguracionAsync(
             "GESTION_ESCALA_",
-            string.IsNullOrWhiteSpace(dto.Codigo) ? $"ESC-{escala.TipoEvaluacionId:000}" : dto.Codigo,
+            dto.Codigo,
             dto,
             false);
 
