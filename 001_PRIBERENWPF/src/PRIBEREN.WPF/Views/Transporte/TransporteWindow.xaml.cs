@@ -115,25 +115,6 @@ namespace PRIBEREN.WPF.Views.Transporte
             }
         }
 
-        private static string ComboTexto(ComboBox combo)
-        {
-            if (combo.SelectedItem is ComboBoxItem item) return item.Content?.ToString() ?? string.Empty;
-            return combo.SelectedItem?.ToString() ?? string.Empty;
-        }
-
-        private static void SeleccionarComboPorTexto(ComboBox combo, string texto)
-        {
-            foreach (ComboBoxItem item in combo.Items.OfType<ComboBoxItem>())
-            {
-                if (string.Equals(item.Content?.ToString(), texto, StringComparison.OrdinalIgnoreCase))
-                {
-                    combo.SelectedItem = item;
-                    return;
-                }
-            }
-            combo.SelectedIndex = 0;
-        }
-
         private static bool ValidarTexto(Control control, string texto, string mensaje)
         {
             if (!string.IsNullOrWhiteSpace(texto)) return true;
@@ -153,7 +134,7 @@ namespace PRIBEREN.WPF.Views.Transporte
             CmbRutaVehiculo.Text = ruta.Placa;
             TxtRutaHoraSalida.Text = ruta.HoraSalida;
             TxtRutaHoraRegreso.Text = ruta.HoraRegreso;
-            SeleccionarComboPorTexto(CmbRutaEstado, ruta.Estado);
+            FormHelper.SelectComboText(CmbRutaEstado, ruta.Estado);
         }
 
         private async void BtnGuardarRuta_Click(object sender, RoutedEventArgs e)
@@ -169,7 +150,7 @@ namespace PRIBEREN.WPF.Views.Transporte
                 Placa = CmbRutaVehiculo.Text.Trim(),
                 HoraSalida = TxtRutaHoraSalida.Text.Trim(),
                 HoraRegreso = TxtRutaHoraRegreso.Text.Trim(),
-                Estado = ComboTexto(CmbRutaEstado)
+                Estado = FormHelper.GetComboText(CmbRutaEstado)
             }), LimpiarRuta);
         }
 
@@ -202,7 +183,7 @@ namespace PRIBEREN.WPF.Views.Transporte
             TxtVehiculoTipo.Text = vehiculo.Tipo;
             TxtVehiculoPlaca.Text = vehiculo.Placa;
             TxtVehiculoCapacidad.Text = vehiculo.Capacidad.ToString(CultureInfo.CurrentCulture);
-            SeleccionarComboPorTexto(CmbVehiculoEstado, vehiculo.Estado);
+            FormHelper.SelectComboText(CmbVehiculoEstado, vehiculo.Estado);
         }
 
         private async void BtnGuardarVehiculo_Click(object sender, RoutedEventArgs e)
@@ -221,7 +202,7 @@ namespace PRIBEREN.WPF.Views.Transporte
                 Tipo = TxtVehiculoTipo.Text.Trim(),
                 Placa = TxtVehiculoPlaca.Text.Trim(),
                 Capacidad = capacidad,
-                Estado = ComboTexto(CmbVehiculoEstado)
+                Estado = FormHelper.GetComboText(CmbVehiculoEstado)
             }), LimpiarVehiculo);
         }
 
@@ -252,7 +233,7 @@ namespace PRIBEREN.WPF.Views.Transporte
             TxtConductorNombre.Text = conductor.Nombre;
             TxtConductorLicencia.Text = conductor.Licencia;
             TxtConductorTelefono.Text = conductor.Telefono;
-            SeleccionarComboPorTexto(CmbConductorEstado, conductor.Estado);
+            FormHelper.SelectComboText(CmbConductorEstado, conductor.Estado);
         }
 
         private async void BtnGuardarConductor_Click(object sender, RoutedEventArgs e)
@@ -266,7 +247,7 @@ namespace PRIBEREN.WPF.Views.Transporte
                 Nombre = TxtConductorNombre.Text.Trim(),
                 Licencia = TxtConductorLicencia.Text.Trim(),
                 Telefono = TxtConductorTelefono.Text.Trim(),
-                Estado = ComboTexto(CmbConductorEstado)
+                Estado = FormHelper.GetComboText(CmbConductorEstado)
             }), LimpiarConductor);
         }
 
@@ -297,7 +278,7 @@ namespace PRIBEREN.WPF.Views.Transporte
             CmbAsignacionEstudiante.Text = asignacion.Estudiante;
             CmbAsignacionRuta.Text = asignacion.Ruta;
             TxtAsignacionParada.Text = asignacion.Parada;
-            SeleccionarComboPorTexto(CmbAsignacionEstado, asignacion.Estado);
+            FormHelper.SelectComboText(CmbAsignacionEstado, asignacion.Estado);
         }
 
         private async void BtnGuardarAsignacion_Click(object sender, RoutedEventArgs e)
@@ -311,7 +292,7 @@ namespace PRIBEREN.WPF.Views.Transporte
                 Estudiante = CmbAsignacionEstudiante.Text.Trim(),
                 Ruta = CmbAsignacionRuta.Text.Trim(),
                 Parada = TxtAsignacionParada.Text.Trim(),
-                Estado = ComboTexto(CmbAsignacionEstado)
+                Estado = FormHelper.GetComboText(CmbAsignacionEstado)
             }), LimpiarAsignacion);
         }
 
@@ -342,7 +323,7 @@ namespace PRIBEREN.WPF.Views.Transporte
             CmbMantenimientoVehiculo.Text = mantenimiento.Vehiculo;
             TxtMantenimientoDescripcion.Text = mantenimiento.Descripcion;
             DpMantenimientoFecha.SelectedDate = mantenimiento.Fecha;
-            SeleccionarComboPorTexto(CmbMantenimientoEstado, mantenimiento.Estado);
+            FormHelper.SelectComboText(CmbMantenimientoEstado, mantenimiento.Estado);
         }
 
         private async void BtnGuardarMantenimiento_Click(object sender, RoutedEventArgs e)
@@ -355,7 +336,7 @@ namespace PRIBEREN.WPF.Views.Transporte
                 Vehiculo = CmbMantenimientoVehiculo.Text.Trim(),
                 Descripcion = TxtMantenimientoDescripcion.Text.Trim(),
                 Fecha = DpMantenimientoFecha.SelectedDate ?? DateTime.Today,
-                Estado = ComboTexto(CmbMantenimientoEstado)
+                Estado = FormHelper.GetComboText(CmbMantenimientoEstado)
             }), LimpiarMantenimiento);
         }
 
@@ -376,7 +357,7 @@ namespace PRIBEREN.WPF.Views.Transporte
             CmbIncidenciaRuta.Text = incidencia.Ruta;
             TxtIncidenciaDescripcion.Text = incidencia.Descripcion;
             DpIncidenciaFecha.SelectedDate = incidencia.Fecha;
-            SeleccionarComboPorTexto(CmbIncidenciaEstado, incidencia.Estado);
+            FormHelper.SelectComboText(CmbIncidenciaEstado, incidencia.Estado);
         }
 
         private async void BtnGuardarIncidencia_Click(object sender, RoutedEventArgs e)
@@ -389,7 +370,7 @@ namespace PRIBEREN.WPF.Views.Transporte
                 Ruta = CmbIncidenciaRuta.Text.Trim(),
                 Descripcion = TxtIncidenciaDescripcion.Text.Trim(),
                 Fecha = DpIncidenciaFecha.SelectedDate ?? DateTime.Today,
-                Estado = ComboTexto(CmbIncidenciaEstado)
+                Estado = FormHelper.GetComboText(CmbIncidenciaEstado)
             }), LimpiarIncidencia);
         }
 
