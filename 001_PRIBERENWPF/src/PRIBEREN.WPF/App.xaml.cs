@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -33,6 +35,7 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        DispatcherUnhandledException += OnDispatcherUnhandledException;
         var diagnosticsMode = e.Args.Contains("--diagnostics", StringComparer.OrdinalIgnoreCase);
         StartupLogWriter.BeginStartupSession(e.Args, diagnosticsMode);
 
@@ -70,6 +73,9 @@ public partial class App : Application
 
             await DatabaseInitializer.InitializeAsync(AppHost.Services);
             StartupLogWriter.AppendStartup("Base de datos inicializada.");
+
+            using (var scope = CurrentServices.CreateScope())
+                await scope.ServiceProvider.GetRequiredService<InstallationService>().InitializeAsync();
 
             using (var scope = CurrentServices.CreateScope())
             {
@@ -129,7 +135,8 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    public static LoginWindow CreateLoginWindow() => CurrentServices.GetRequiredService<LoginWindow>();
+    // Cada inicio de sesión lee los usuarios en su propio ámbito; queda abierto porque MainWindow se toma de él.
+    public static LoginWindow CreateLoginWindow() => CurrentServices.CreateScope().ServiceProvider.GetRequiredService<LoginWindow>();
 
     public static async Task ShowActivationWindowAsync(Window? owner)
     {
@@ -146,7 +153,15 @@ public partial class App : Application
     public static string UserSafeError(Exception exception, string context = "Operation")
     {
         var incidentId = WriteCriticalLog(exception, context);
-        return $"Código de incidente: {incidentId}.";
+        return exception is InvalidOperationException or ArgumentException or UnauthorizedAccessException or SqlException { Number: >= 50000 }
+            ? $"{exception.Message}\n\nCódigo de incidente: {incidentId}."
+            : $"Código de incidente: {incidentId}.";
+    }
+
+    private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+    {
+        MessageBox.Show(UserSafeError(e.Exception, "Dispatcher"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+        e.Handled = true;
     }
 
     public static string WriteCriticalLog(Exception exception, string context)
