@@ -1,8 +1,12 @@
+using System.Reflection;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using PRIBEREN.Data.Context;
+using PRIBEREN.Data.Entities;
+using PRIBEREN.Services;
 using Xunit;
 
 namespace PRIBEREN.Tests.Data;
@@ -62,5 +66,23 @@ public class MigracionesTests
             "RRHH_ExpedientesPersonal", "RRHH_HistorialLaboral", "RRHH_LicenciasControl", "RRHH_PermisosControl",
             "RRHH_SancionesControl", "RRHH_VacacionesControl", "RolPermisos", "Roles", "UsuarioRoles", "Usuarios",
         }, tabla => Assert.Contains(tabla, tablas));
+    }
+
+    [Fact]
+    public void La_instalacion_que_inserta_InstallationService_toma_los_valores_por_defecto_que_su_SQL_no_envia()
+    {
+        using var db = new TestDatabase();
+        using var context = db.CreateDbContext();
+        var insertar = (string)typeof(InstallationService).GetField("InsertInstallationSql", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var ahora = DateTime.UtcNow;
+
+        context.Database.ExecuteSqlRaw(insertar,
+            new SqliteParameter("@VersionEsquema", 2), new SqliteParameter("@InstitucionId", DBNull.Value),
+            new SqliteParameter("@AdministradorUsuarioId", DBNull.Value), new SqliteParameter("@EquipoId", "EQUIPO"),
+            new SqliteParameter("@InicioUtc", ahora), new SqliteParameter("@FinUtc", ahora.AddDays(7)),
+            new SqliteParameter("@Firma", "firma"), new SqliteParameter("@RecoveryHash", "hash"),
+            new SqliteParameter("@ServidorUtc", ahora));
+
+        Assert.Equal(0, context.Set<InstalacionSistema>().AsNoTracking().Single().RecoveryIntentosFallidos);
     }
 }

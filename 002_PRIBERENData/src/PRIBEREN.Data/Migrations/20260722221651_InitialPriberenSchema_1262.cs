@@ -19,7 +19,7 @@ public partial class InitialPriberenSchema_1262 : Migration
                 ActivacionId = table.Column<int>(type: "int", nullable: false)
                     .Annotation("SqlServer:Identity", "1, 1"),
                 EquipoId = table.Column<string>(type: "nvarchar(256)", maxLength: 256, nullable: false),
-                MachineKey = table.Column<string>(type: "nvarchar(256)", maxLength: 256, nullable: false),
+                MachineKey = table.Column<string>(type: "nvarchar(256)", maxLength: 256, nullable: false, defaultValue: ""),
                 TrialInicio = table.Column<DateTime>(type: "datetime2", nullable: false),
                 TrialFin = table.Column<DateTime>(type: "datetime2", nullable: false),
                 TipoLicencia = table.Column<string>(type: "nvarchar(100)", maxLength: 100, nullable: false),
@@ -27,9 +27,9 @@ public partial class InitialPriberenSchema_1262 : Migration
                 FechaActivacion = table.Column<DateTime>(type: "datetime2", nullable: true),
                 FechaExpiracion = table.Column<DateTime>(type: "datetime2", nullable: false),
                 Estado = table.Column<string>(type: "nvarchar(50)", maxLength: 50, nullable: false),
-                FechaUltimaValidacion = table.Column<DateTime>(type: "datetime2", nullable: false),
-                FirmaActivacion = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                VersionEsquema = table.Column<int>(type: "int", nullable: false)
+                FechaUltimaValidacion = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()"),
+                FirmaActivacion = table.Column<string>(type: "nvarchar(max)", nullable: false, defaultValue: ""),
+                VersionEsquema = table.Column<int>(type: "int", nullable: false, defaultValue: 1)
             },
             constraints: table =>
             {
@@ -276,7 +276,7 @@ public partial class InitialPriberenSchema_1262 : Migration
                 EsquemaVersionId = table.Column<int>(type: "int", nullable: false)
                     .Annotation("SqlServer:Identity", "1, 1"),
                 Version = table.Column<string>(type: "nvarchar(30)", maxLength: 30, nullable: false),
-                FechaAplicacionUtc = table.Column<DateTime>(type: "datetime2", nullable: false),
+                FechaAplicacionUtc = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()"),
                 Huella = table.Column<string>(type: "nvarchar(128)", maxLength: 128, nullable: false)
             },
             constraints: table =>
@@ -314,18 +314,18 @@ public partial class InitialPriberenSchema_1262 : Migration
             columns: table => new
             {
                 InstalacionId = table.Column<int>(type: "int", nullable: false),
-                VersionEsquema = table.Column<int>(type: "int", nullable: false),
-                ConfiguracionCompletada = table.Column<bool>(type: "bit", nullable: false),
+                VersionEsquema = table.Column<int>(type: "int", nullable: false, defaultValue: 2),
+                ConfiguracionCompletada = table.Column<bool>(type: "bit", nullable: false, defaultValue: false),
                 InstitucionId = table.Column<int>(type: "int", nullable: true),
                 AdministradorUsuarioId = table.Column<int>(type: "int", nullable: true),
-                TrialEquipoId = table.Column<string>(type: "nvarchar(256)", maxLength: 256, nullable: false),
-                TrialInicioUtc = table.Column<DateTime>(type: "datetime2", nullable: false),
-                TrialFinUtc = table.Column<DateTime>(type: "datetime2", nullable: false),
-                TrialFirma = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                RecoveryCodeHash = table.Column<string>(type: "nvarchar(500)", maxLength: 500, nullable: false),
-                UltimaValidacionUtc = table.Column<DateTime>(type: "datetime2", nullable: false),
+                TrialEquipoId = table.Column<string>(type: "nvarchar(256)", maxLength: 256, nullable: false, defaultValue: ""),
+                TrialInicioUtc = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()"),
+                TrialFinUtc = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()"),
+                TrialFirma = table.Column<string>(type: "nvarchar(max)", nullable: false, defaultValue: ""),
+                RecoveryCodeHash = table.Column<string>(type: "nvarchar(500)", maxLength: 500, nullable: false, defaultValue: ""),
+                UltimaValidacionUtc = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()"),
                 FechaConfiguracionUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
-                RecoveryIntentosFallidos = table.Column<int>(type: "int", nullable: false),
+                RecoveryIntentosFallidos = table.Column<int>(type: "int", nullable: false, defaultValue: 0),
                 RecoveryBloqueadoHastaUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
                 RecoveryUltimoIntentoUtc = table.Column<DateTime>(type: "datetime2", nullable: true)
             },
@@ -368,7 +368,7 @@ public partial class InitialPriberenSchema_1262 : Migration
                 FechaActivacion = table.Column<DateTime>(type: "datetime2", nullable: true),
                 FechaExpiracion = table.Column<DateTime>(type: "datetime2", nullable: false),
                 Estado = table.Column<string>(type: "nvarchar(50)", maxLength: 50, nullable: false),
-                FechaCreacion = table.Column<DateTime>(type: "datetime2", nullable: false),
+                FechaCreacion = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()"),
                 EquipoId = table.Column<string>(type: "nvarchar(256)", maxLength: 256, nullable: true),
                 UsuarioActivacion = table.Column<string>(type: "nvarchar(150)", maxLength: 150, nullable: true),
                 UsuarioCreacion = table.Column<string>(type: "nvarchar(150)", maxLength: 150, nullable: true),
