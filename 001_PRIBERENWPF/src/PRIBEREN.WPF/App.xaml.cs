@@ -75,10 +75,8 @@ public partial class App : Application
             StartupLogWriter.AppendStartup("Base de datos inicializada.");
 
             using (var scope = CurrentServices.CreateScope())
-                await scope.ServiceProvider.GetRequiredService<InstallationService>().InitializeAsync();
-
-            using (var scope = CurrentServices.CreateScope())
             {
+                await scope.ServiceProvider.GetRequiredService<InstallationService>().InitializeAsync();
                 readiness = await scope.ServiceProvider.GetRequiredService<StartupReadinessService>().ValidateAsync();
                 foreach (var check in readiness.Checks)
                     StartupLogWriter.AppendStartup($"{check.Code} | {check.Name} | {(check.Passed ? "OK" : check.Severity.ToString())} | {check.Detail}");
