@@ -43,7 +43,7 @@ public static class DependencyInjection
                     provider.GetRequiredService<DatabaseCommandDiagnosticsInterceptor>());
             },
             contextLifetime: ServiceLifetime.Scoped,
-            optionsLifetime: ServiceLifetime.Scoped);
+            optionsLifetime: ServiceLifetime.Singleton);
 
         services.AddDbContextFactory<PriberenDbContext>(
             (provider, options) =>
