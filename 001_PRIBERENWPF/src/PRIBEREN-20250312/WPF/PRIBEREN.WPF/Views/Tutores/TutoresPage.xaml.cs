@@ -172,7 +172,17 @@ namespace PRIBEREN.WPF.Views.Tutores
 
             if (_tutorService != null)
             {
-                await _tutorService.GuardarAsync(dto);
+                try
+                {
+                    await _tutorService.GuardarAsync(dto);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(
+                        $"No se pudo guardar el tutor.\n\n{App.UserSafeError(ex, "Operation")}",
+                        "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
                 await CargarDatosDesdeBaseAsync();
                 PrepararFormulario();
                 return;
@@ -296,7 +306,17 @@ namespace PRIBEREN.WPF.Views.Tutores
             {
                 if (_tutorService != null && seleccionado.TutorId > 0)
                 {
-                    await _tutorService.DesactivarAsync(seleccionado.TutorId);
+                    try
+                    {
+                        await _tutorService.DesactivarAsync(seleccionado.TutorId);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(
+                            $"No se pudo eliminar el tutor.\n\n{App.UserSafeError(ex, "Operation")}",
+                            "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
                     await CargarDatosDesdeBaseAsync();
                     PrepararFormulario();
                     return;
