@@ -159,7 +159,7 @@ namespace PRIBEREN.WPF.Views.Biblioteca
             if (DgMultas.SelectedItem is not MultaBibliotecaItem item) return;
             TxtMultaLector.Text = item.Lector;
             TxtMultaMotivo.Text = item.Motivo;
-            TxtMultaMonto.Text = item.Monto.ToString("0.00", CultureInfo.InvariantCulture);
+            TxtMultaMonto.Text = item.Monto.ToString("0.00", CultureInfo.CurrentCulture);
             SeleccionarComboPorTexto(CmbMultaEstado, item.Estado);
         }
 
