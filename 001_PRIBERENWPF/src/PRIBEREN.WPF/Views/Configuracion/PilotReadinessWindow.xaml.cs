@@ -96,6 +96,7 @@ namespace PRIBEREN.WPF.Views.Configuracion
             }
             catch (Exception ex)
             {
+                _report = null;
                 TxtResultado.Text = "EVALUACIÓN INTERRUMPIDA";
                 TxtResultado.Foreground = Brushes.Firebrick;
                 MessageBox.Show("No se pudo evaluar la preparación del piloto.\n\n" + App.UserSafeError(ex, "PilotReadiness"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Error);
