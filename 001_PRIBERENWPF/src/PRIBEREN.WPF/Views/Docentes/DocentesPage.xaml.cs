@@ -139,7 +139,19 @@ public partial class DocentesPage : Page
 
         if (_docenteService != null)
         {
-            await _docenteService.GuardarAsync(docente);
+            try
+            {
+                await _docenteService.GuardarAsync(docente);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    $"No se pudo guardar el docente en PRIBEREN_DB.\n\n{App.UserSafeError(ex, "Operation")}",
+                    "PRIBEREN Enterprise",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                return;
+            }
             await CargarDatosDesdeBaseAsync();
             MessageBox.Show("Docente guardado correctamente en PRIBEREN_DB.", "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -251,7 +263,19 @@ public partial class DocentesPage : Page
         {
             if (_docenteService != null && docente.DocenteId > 0)
             {
-                await _docenteService.DesactivarAsync(docente.DocenteId);
+                try
+                {
+                    await _docenteService.DesactivarAsync(docente.DocenteId);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(
+                        $"No se pudo eliminar el docente en PRIBEREN_DB.\n\n{App.UserSafeError(ex, "Operation")}",
+                        "PRIBEREN Enterprise",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
+                    return;
+                }
                 await CargarDatosDesdeBaseAsync();
             }
             else
@@ -301,8 +325,14 @@ public partial class DocentesPage : Page
     {
         if (_docenteService != null)
         {
-            TxtCodigo.Text = await _docenteService.ObtenerSiguienteCodigoAsync();
-            return;
+            try
+            {
+                TxtCodigo.Text = await _docenteService.ObtenerSiguienteCodigoAsync();
+                return;
+            }
+            catch (Exception)
+            {
+            }
         }
 
         TxtCodigo.Text = GenerarCodigo();
