@@ -84,7 +84,7 @@ public partial class FinanzasWindow : Window
                 Vencimiento = x.Vencimiento,
                 MontoTotal = x.Monto,
                 MontoPagado = x.MontoPagado,
-                Monto = x.Monto,
+                Monto = x.Monto - x.MontoPagado,
                 Estado = x.Estado
             }).ToList();
             DgConceptos.ItemsSource = await _finanzasService.ObtenerConceptosPagoAsync();
