@@ -494,12 +494,20 @@ public partial class NominaGestionWindow : Window
             return;
         }
 
-        var detalles = await _nominaService.ObtenerDetallesAsync(item.NominaId);
+        try
+        {
+            var detalles = await _nominaService.ObtenerDetallesAsync(item.NominaId);
 
-        MessageBox.Show($"Detalle conectado a PRIBEREN_DB.\n\nEmpleados: {detalles.Count}\nNeto total: {detalles.Sum(x => x.NetoPagar).ToString("C2", _cultura)}",
-            "PRIBEREN Enterprise",
-            MessageBoxButton.OK,
-            MessageBoxImage.Information);
+            MessageBox.Show($"Detalle conectado a PRIBEREN_DB.\n\nEmpleados: {detalles.Count}\nNeto total: {detalles.Sum(x => x.NetoPagar).ToString("C2", _cultura)}",
+                "PRIBEREN Enterprise",
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"No se pudieron obtener los detalles de la nómina.\n\n{App.UserSafeError(ex)}",
+                "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void BtnHistoricoReabrir_Click(object sender, RoutedEventArgs e)
