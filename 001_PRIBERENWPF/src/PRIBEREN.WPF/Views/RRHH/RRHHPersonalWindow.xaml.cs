@@ -66,7 +66,14 @@ public partial class RRHHPersonalWindow : Window
         Loaded += async (_, _) =>
         {
             await CargarDatosDesdeBaseAsync();
-            await PrepararNuevoEmpleadoAsync();
+            try
+            {
+                await PrepararNuevoEmpleadoAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(App.UserSafeError(ex, "Operation"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         };
     }
 
@@ -323,7 +330,8 @@ public partial class RRHHPersonalWindow : Window
         var departamento = CmbEmpDepartamento.SelectedItem?.ToString() ?? string.Empty;
         var cargo = CmbEmpCargo.SelectedItem?.ToString() ?? string.Empty;
         var departamentoId = _departamentos.FirstOrDefault(d => d.Nombre == departamento)?.DepartamentoId;
-        var cargoId = _cargos.FirstOrDefault(c => c.Nombre == cargo)?.CargoId;
+        var cargoId = (_cargos.FirstOrDefault(c => c.Nombre == cargo && c.DepartamentoId == departamentoId)
+            ?? _cargos.FirstOrDefault(c => c.Nombre == cargo))?.CargoId;
 
         if (departamentoId is null || cargoId is null)
         {
@@ -363,7 +371,14 @@ public partial class RRHHPersonalWindow : Window
 
     private async void BtnEmpLimpiar_Click(object sender, RoutedEventArgs e)
     {
-        await PrepararNuevoEmpleadoAsync();
+        try
+        {
+            await PrepararNuevoEmpleadoAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(App.UserSafeError(ex, "Operation"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
         TxtEmpNombres.Clear();
         TxtEmpApellidos.Clear();
         TxtEmpCedula.Clear();
@@ -500,7 +515,10 @@ public partial class RRHHPersonalWindow : Window
         if (!ValidarDecimal(TxtConSalarioForm, "Debe ingresar un salario válido.", out var salario)) return;
 
         var empleadoNombre = CmbConEmpleado.SelectedItem?.ToString() ?? string.Empty;
-        var empleadoId = _empleados.FirstOrDefault(x => x.Nombre == empleadoNombre)?.EmpleadoId ?? 0;
+        var empleadoIndice = CmbConEmpleado.SelectedIndex;
+        var empleadoId = empleadoIndice >= 0 && empleadoIndice < _empleados.Count && _empleados[empleadoIndice].Nombre == empleadoNombre
+            ? _empleados[empleadoIndice].EmpleadoId
+            : _empleados.FirstOrDefault(x => x.Nombre == empleadoNombre)?.EmpleadoId ?? 0;
 
         if (empleadoId <= 0)
         {
