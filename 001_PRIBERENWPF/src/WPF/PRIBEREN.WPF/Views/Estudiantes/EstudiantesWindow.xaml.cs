@@ -259,9 +259,16 @@ public partial class EstudiantesWindow : Window
 
         if (_estudianteService is not null)
         {
-            await _estudianteService.GuardarAsync(nuevo);
-            await LimpiarFormularioAsync();
-            await CargarDatosDesdeBaseAsync();
+            try
+            {
+                await _estudianteService.GuardarAsync(nuevo);
+                await LimpiarFormularioAsync();
+                await CargarDatosDesdeBaseAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("No se pudo guardar el estudiante en PRIBEREN_DB.\n\n" + App.UserSafeError(ex, "Operation"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             return;
         }
 
@@ -303,8 +310,15 @@ public partial class EstudiantesWindow : Window
 
         if (_estudianteService is not null && seleccionado.EstudianteId > 0)
         {
-            await _estudianteService.DesactivarAsync(seleccionado.EstudianteId);
-            await CargarDatosDesdeBaseAsync();
+            try
+            {
+                await _estudianteService.DesactivarAsync(seleccionado.EstudianteId);
+                await CargarDatosDesdeBaseAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("No se pudo eliminar el estudiante en PRIBEREN_DB.\n\n" + App.UserSafeError(ex, "Operation"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             return;
         }
 
