@@ -481,7 +481,7 @@ ORDER BY x.FechaInicio DESC, x.{key} DESC;
     {
         if (estado is not "Presente" and not "Tardanza") return 0m;
         if (!TimeSpan.TryParse(entradaTexto, out var entrada) || !TimeSpan.TryParse(salidaTexto, out var salida)) return 0m;
-        var horas = (salida - entrada).TotalHours;
+        var horas = ((salida - entrada).TotalHours + 24) % 24;
         return horas > 8 ? (decimal)(horas - 8) : 0m;
     }
 }
