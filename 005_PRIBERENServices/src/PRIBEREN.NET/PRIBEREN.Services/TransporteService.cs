@@ -131,6 +131,13 @@ public sealed class TransporteService
             ruta.HoraSalida = salida;
             ruta.HoraRegreso = regreso;
             ruta.Activo = estado == "Activa";
+            if (!ruta.Activo)
+            {
+                foreach (var asignacion in ruta.RutaEstudiantes.Where(x => x.Activo))
+                {
+                    asignacion.Activo = false;
+                }
+            }
             await _context.SaveChangesAsync();
             AddAudit("Rutas", accion, ruta.RutaId,
                 $"Nombre={ruta.NombreRuta}; ChoferId={chofer.ChoferId}; VehiculoId={vehiculo.VehiculoId}; Estado={estado}");
@@ -182,6 +189,12 @@ public sealed class TransporteService
             var asignadosEnRutas = await _context.RutaEstudiantes.CountAsync(
                 x => x.Activo && x.Ruta != null && x.Ruta.VehiculoId == dto.VehiculoId && x.Ruta.Activo);
             TransportIntegrityRules.ValidateCapacity(dto.Capacidad, asignadosEnRutas);
+            if (estado == "Inactivo" && dto.VehiculoId > 0 &&
+                await _context.Rutas.AnyAsync(x => x.VehiculoId == vehiculo.VehiculoId && x.Activo))
+            {
+                throw new InvalidOperationException(
+                    "Desactive o reasigne primero las rutas activas que utilizan este vehículo.");
+            }
             vehiculo.Placa = placa;
             vehiculo.Marca = tipo;
             vehiculo.Modelo = string.Empty;
@@ -265,6 +278,13 @@ public sealed class TransporteService
                 chofer = new Chofer();
                 _context.Choferes.Add(chofer);
                 accion = "Registrar conductor";
+            }
+
+            if (!activo && dto.ChoferId > 0 &&
+                await _context.Rutas.AnyAsync(x => x.ChoferId == chofer.ChoferId && x.Activo))
+            {
+                throw new InvalidOperationException(
+                    "Desactive o reasigne primero las rutas activas del conductor.");
             }
 
             chofer.NombreCompleto = nombre;
@@ -477,7 +497,7 @@ public sealed class TransporteService
             maintenance.Estado = state;
             maintenance.FechaActualizacionUtc = DateTime.UtcNow;
             maintenance.UsuarioId = _session.UsuarioId;
-            if (state is "Programado" or "Pendiente")
+            if ((state is "Programado" or "Pendiente") && vehicle.Activo && vehicle.Estado != "Inactivo")
             {
                 vehicle.Estado = "Mantenimiento";
                 vehicle.Activo = true;
