@@ -88,7 +88,7 @@ public class AsistenciaService
                 Curso = NombreCurso(a.Curso),
                 HoraLlegada = LeerDetalle(a.Observacion, "Hora", "08:15 AM"),
                 Fecha = a.Fecha,
-                Estado = string.IsNullOrWhiteSpace(a.Observacion) ? "Sin Justificar" : "Justificada"
+                Estado = LeerDetalle(a.Observacion, "Estado", "Sin Justificar")
             })
             .ToList();
 
@@ -100,7 +100,7 @@ public class AsistenciaService
                 Estudiante = NombreEstudiante(a.Estudiante),
                 Curso = NombreCurso(a.Curso),
                 Fecha = a.Fecha,
-                Estado = string.IsNullOrWhiteSpace(a.Observacion) ? "Sin Justificar" : "Justificada",
+                Estado = string.IsNullOrWhiteSpace(a.Observacion) || a.Observacion.Trim() == "Sin Justificar" ? "Sin Justificar" : "Justificada",
                 Motivo = a.Observacion ?? "Pendiente excusa"
             })
             .ToList();
@@ -214,6 +214,15 @@ public class AsistenciaService
 
         foreach (var estudiante in estudiantes)
         {
+            var tieneOtroRegistro = await _context.AsistenciaEstudiantes.AnyAsync(a =>
+                a.EstudianteId == estudiante.EstudianteId &&
+                a.CursoId != curso.CursoId &&
+                a.Fecha.Date == fecha.Date);
+            if (tieneOtroRegistro)
+            {
+                continue;
+            }
+
             await GuardarAsistenciaAsync(0, estudiante, curso, fecha, "Presente", string.Empty);
         }
     }
