@@ -103,11 +103,13 @@ namespace PRIBEREN.Services
                 var codigoValido = EntityCodeGenerator.IsSequentialCode("EST-", dto.Codigo);
                 Estudiante? estudiante = dto.EstudianteId > 0
                     ? await _context.Estudiantes.FirstOrDefaultAsync(e => e.EstudianteId == dto.EstudianteId)
-                    : codigoValido ? await _context.Estudiantes.FirstOrDefaultAsync(e => e.CodigoEstudiante == dto.Codigo) : null;
+                    : null;
 
                 if (estudiante is null)
                 {
-                    var nuevoCodigo = codigoValido ? dto.Codigo.Trim() : await ObtenerSiguienteCodigoAsync();
+                    var codigoSolicitado = codigoValido ? dto.Codigo.Trim() : string.Empty;
+                    var codigoOcupado = codigoValido && await _context.Estudiantes.AnyAsync(e => e.CodigoEstudiante == codigoSolicitado);
+                    var nuevoCodigo = codigoValido && !codigoOcupado ? codigoSolicitado : await ObtenerSiguienteCodigoAsync();
 
                     estudiante = new Estudiante
                     {

@@ -40,6 +40,9 @@ public class AcademicoTests
         Assert.Equal("809-555-0101", actualizado.Telefono);
         Assert.False(context.Estudiantes.Single().Activo);
         Assert.Equal("EST-0002", await servicio.ObtenerSiguienteCodigoAsync());
+
+        await servicio.GuardarAsync(new EstudianteDto { Codigo = "EST-0001", Nombres = "Ana", Apellidos = "Díaz" });
+        Assert.Equal(["EST-0001", "EST-0002"], context.Estudiantes.Select(e => e.CodigoEstudiante).OrderBy(c => c).ToArray());
     }
 
     [Fact]
