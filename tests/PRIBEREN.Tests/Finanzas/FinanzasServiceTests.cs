@@ -37,6 +37,8 @@ public class FinanzasServiceTests
         await service.RegistrarPagoAsync(factura.NumeroFactura, "Efectivo", 400m, Hoy);
         factura = Assert.Single(await service.ObtenerFacturasAsync());
         Assert.Equal((400m, "Pendiente"), (factura.Pagado, factura.Estado));
+        var saldo = await service.ObtenerEstudianteFinanzasAsync("EST-0001");
+        Assert.Equal((525m, 400m), (saldo.TotalPendiente, saldo.TotalPagado));
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.RegistrarPagoAsync(factura.NumeroFactura, "Tarjeta", 525.01m, Hoy));
         await service.RegistrarPagoAsync(factura.NumeroFactura, "Tarjeta", 525m, Hoy, "VOUCHER-9");

@@ -33,6 +33,7 @@ namespace PRIBEREN.Services.Finanzas
 
         public async Task<List<FacturaFinanzaDto>> ObtenerFacturasAsync()
         {
+            DemandRead();
             var facturas = await _context.Facturas.AsNoTracking()
                 .OrderByDescending(f => f.FechaFactura)
                 .ThenByDescending(f => f.FacturaId)
@@ -96,6 +97,7 @@ namespace PRIBEREN.Services.Finanzas
 
         public async Task<List<PagoFinanzaDto>> ObtenerPagosAsync()
         {
+            DemandRead();
             return await _context.Pagos.AsNoTracking()
                 .OrderByDescending(p => p.FechaPago)
                 .ThenByDescending(p => p.PagoId)
@@ -315,12 +317,13 @@ namespace PRIBEREN.Services.Finanzas
         {
             DemandRead();
             var estudiante = await ObtenerEstudianteRequeridoAsync(codigoONombre);
-            var totalPendiente = await _context.Facturas.AsNoTracking()
-                .Where(f => f.EstudianteId == estudiante.EstudianteId && f.Estado != "Anulada" && f.Estado != "Pagada")
+            var totalFacturado = await _context.Facturas.AsNoTracking()
+                .Where(f => f.EstudianteId == estudiante.EstudianteId && f.Estado != "Anulada")
                 .SumAsync(f => f.Total);
-            var totalPagado = await _context.Facturas.AsNoTracking()
-                .Where(f => f.EstudianteId == estudiante.EstudianteId && f.Estado == "Pagada")
-                .SumAsync(f => f.Total);
+            var totalPagado = await _context.Pagos.AsNoTracking()
+                .Where(p => p.Factura.EstudianteId == estudiante.EstudianteId && p.Estado != "Anulado" && p.Factura.Estado != "Anulada")
+                .SumAsync(p => p.MontoPagado);
+            var totalPendiente = totalFacturado - totalPagado;
             return new FinanzasEstudianteDto
             {
                 EstudianteId = estudiante.EstudianteId,
