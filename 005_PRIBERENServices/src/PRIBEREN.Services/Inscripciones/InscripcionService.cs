@@ -198,13 +198,22 @@ public class InscripcionService
         periodo = new PeriodoEscolar
         {
             Nombre = periodoNombre,
-            FechaInicio = new DateTime(DateTime.Today.Year, 8, 1),
-            FechaFin = new DateTime(DateTime.Today.Year + 1, 6, 30),
+            FechaInicio = new DateTime(ObtenerAnioInicio(periodoNombre, anioActual), 8, 1),
+            FechaFin = new DateTime(ObtenerAnioInicio(periodoNombre, anioActual) + 1, 6, 30),
             Activo = true
         };
         _context.PeriodosEscolares.Add(periodo);
         await _context.SaveChangesAsync();
         return periodo;
+    }
+
+    private static int ObtenerAnioInicio(string periodoNombre, int anioPorDefecto)
+    {
+        return periodoNombre.Length >= 4
+               && int.TryParse(periodoNombre[..4], NumberStyles.None, CultureInfo.InvariantCulture, out var anio)
+               && anio > 1 && anio < 9999
+            ? anio
+            : anioPorDefecto;
     }
 
     private async Task<Grado> BuscarGradoAsync(string nombre)
