@@ -58,6 +58,7 @@ public class NominaServiceTests
         Assert.Equal((true, "Procesada"), (nomina.Procesada, nomina.Estado));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.ActualizarDetalleAsync(ana.NominaDetalleId, 0m, 0m, 0m, 0m));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.GenerarNominaGeneralAsync(Inicio, Fin));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GenerarNominaGeneralAsync(Inicio.AddDays(14), Fin.AddDays(14)));
         Assert.Contains(await context.AuditoriaSistema.Select(a => a.Accion).ToListAsync(), a => a == "Procesar nómina");
     }
 

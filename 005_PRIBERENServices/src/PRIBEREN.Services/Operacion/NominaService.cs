@@ -91,8 +91,8 @@ public sealed class NominaService
         try
         {
             var existsOverlap = await _context.Nominas
-                .AnyAsync(n => n.PeriodoInicio == periodoInicio.Date
-                            && n.PeriodoFin == periodoFin.Date
+                .AnyAsync(n => n.PeriodoInicio <= periodoFin.Date
+                            && n.PeriodoFin >= periodoInicio.Date
                             && n.Estado != "Anulada");
             if (existsOverlap)
                 throw new InvalidOperationException("Ya existe una nómina vigente para este período. Reutilícela o anule la anterior.");
