@@ -14,7 +14,8 @@ public class VacacionService
         var empleado = await _context.Empleados.FirstOrDefaultAsync(e => e.EmpleadoId == empleadoId);
         if (empleado == null) return 0;
         var antiguedadAños = DateTime.Now.Year - (empleado.FechaIngreso?.Year ?? DateTime.Now.Year);
-        return antiguedadAños <= 0 ? 14 : 18;
+        var diasAnuales = antiguedadAños <= 0 ? 14 : 18;
+        return Math.Max(0, diasAnuales - await ObtenerDiasUsadosAsync(empleadoId, DateTime.Now.Year));
     }
     public async Task<bool> ValidarSolicitudAsync(int empleadoId, DateTime fechaInicio, DateTime fechaFin)
     {
@@ -34,6 +35,17 @@ public class VacacionService
             empleadoId,
             fechaInicio.Date,
             fechaFin.Date);
+    }
+
+    private async Task<int> ObtenerDiasUsadosAsync(int empleadoId, int anio)
+    {
+        var vacaciones = await _context.RRHHVacacionesControl.AsNoTracking()
+            .Where(v => v.EmpleadoId == empleadoId
+                        && (v.Estado == "Solicitado" || v.Estado == "Pendiente" || v.Estado == "Aprobado" || v.Estado == "Aprobada")
+                        && v.FechaInicio.Year == anio)
+            .Select(v => new { v.FechaInicio, v.FechaFin })
+            .ToListAsync();
+        return vacaciones.Sum(v => (v.FechaFin.Date - v.FechaInicio.Date).Days + 1);
     }
 
     private async Task<bool> TieneVacacionSolapadaAsync(

@@ -53,6 +53,10 @@ public class RRHHControlTests
         Assert.Equal(14, await vacaciones.ObtenerDiasDisponiblesAsync(empleado.EmpleadoId));
         Assert.False(await vacaciones.ValidarSolicitudAsync(empleado.EmpleadoId, DateTime.Today, DateTime.Today.AddDays(14)));
         Assert.True(await vacaciones.ValidarSolicitudAsync(empleado.EmpleadoId, DateTime.Today, DateTime.Today.AddDays(13)));
+
+        await new RRHHControlService(context, new WriteAccessGuard(), Sesion()).RegistrarVacacionAsync(
+            new RRHHVacacionRequest(empleado.EmpleadoId, DateTime.Today, DateTime.Today.AddDays(4), "Pendiente", ""));
+        Assert.Equal(9, await vacaciones.ObtenerDiasDisponiblesAsync(empleado.EmpleadoId));
     }
 
     [Fact]
