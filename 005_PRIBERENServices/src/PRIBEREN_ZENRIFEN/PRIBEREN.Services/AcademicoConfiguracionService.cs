@@ -204,9 +204,7 @@ public class AcademicoConfiguracionService
         periodo.FechaInicio = fechaInicio;
         periodo.FechaFin = fechaFin;
         periodo.Activo = estado.Equals("Activo", StringComparison.OrdinalIgnoreCase)
-            || estado.Equals("Abierto", StringComparison.OrdinalIgnoreCase)
-            || estado.Equals("Proximo", StringComparison.OrdinalIgnoreCase)
-            || estado.Equals("Próximo", StringComparison.OrdinalIgnoreCase);
+            || estado.Equals("Abierto", StringComparison.OrdinalIgnoreCase);
         periodo.Cerrado = estado.Equals("Cerrado", StringComparison.OrdinalIgnoreCase);
 
         await _context.SaveChangesAsync();
