@@ -423,7 +423,8 @@ public class CalificacionService
     private async Task<Curso> ObtenerOCrearCursoAsync(string? nombre)
     {
         var normalized = string.IsNullOrWhiteSpace(nombre) ? "Curso General" : nombre.Trim();
-        var curso = await _context.Cursos.FirstOrDefaultAsync(c => c.Activo && c.Nombre == normalized);
+        var curso = await _context.Cursos.FirstOrDefaultAsync(c => c.Activo && (c.Nombre == normalized
+            || ((c.Grado != null ? c.Grado.Nombre : c.Nombre) + " " + (c.Seccion != null ? c.Seccion.Nombre : string.Empty)).Trim() == normalized));
         if (curso is not null)
             return curso;
 
