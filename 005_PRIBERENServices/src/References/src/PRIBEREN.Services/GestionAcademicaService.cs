@@ -1,6 +1,7 @@
 using System.Data;
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using PRIBEREN.Data.Access;
 using PRIBEREN.Data.Context;
@@ -88,7 +89,7 @@ public class GestionAcademicaService
             Materia = e.CursoMateria?.Materia?.Nombre ?? string.Empty,
             Fecha = e.Fecha,
             Valor = e.PuntajeMaximo,
-            Estado = e.Fecha.Date <= DateTime.Today ? "Publicada" : "Borrador"
+            Estado = e.Descripcion == "Estado: Inactiva" ? "Inactiva" : e.Fecha.Date <= DateTime.Today ? "Publicada" : "Borrador"
         }).ToList();
 
         var gye = cursoMaterias.Select((cm, index) => new GestionCompetenciaDto
@@ -212,7 +213,7 @@ public class GestionAcademicaService
         await using var transaction = await _context.Database.BeginTransactionAsync(IsolationLevel.Serializable);
         try
         {
-            var cursoMateria = await ObtenerOCrearCursoMateriaAsync(dto.Codigo, string.Empty, dto.Materia, dto.Docente, dto.Periodo);
+            var cursoMateria = await ObtenerOCrearCursoMateriaAsync(dto.Codigo, string.Empty, dto.Materia, dto.Docente, ExtraerId(dto.Codigo) > 0 ? string.Empty : dto.Periodo);
             cursoMateria.Activo = dto.Estado.Equals("Activa", StringComparison.OrdinalIgnoreCase)
                 || dto.Estado.Equals("Activo", StringComparison.OrdinalIgnoreCase);
             cursoMateria.Materia!.Descripcion = MezclarMeta(cursoMateria.Materia.Descripcion, new Dictionary<string, string>
@@ -259,7 +260,7 @@ public class GestionAcademicaService
             var tipo = await ObtenerTipoEvaluacionAsync("General", 100);
             var id = ExtraerId(dto.Codigo);
             var evaluacion = id > 0
-                ? await _context.Evaluaciones.FirstOrDefaultAsync(e => e.EvaluacionId == id)
+                ? await _context.Evaluaciones.Include(e => e.CursoMateria).FirstOrDefaultAsync(e => e.EvaluacionId == id)
                 : null;
 
             if (evaluacion == null)
@@ -268,7 +269,10 @@ public class GestionAcademicaService
                 _context.Evaluaciones.Add(evaluacion);
             }
 
-            evaluacion.CursoMateriaId = cursoMateria.CursoMateriaId;
+            if (evaluacion.CursoMateria == null || evaluacion.CursoMateria.MateriaId != cursoMateria.MateriaId)
+            {
+                evaluacion.CursoMateriaId = cursoMateria.CursoMateriaId;
+            }
             evaluacion.TipoEvaluacionId = tipo.TipoEvaluacionId;
             evaluacion.Titulo = dto.Titulo.Trim();
             evaluacion.Fecha = dto.Fecha;
@@ -378,7 +382,10 @@ public class GestionAcademicaService
         {
             escala.Activo = false;
         }
-        await CambiarEstadoConfiguracionAsync("GESTION_ESCALA_", codigo, "Inactiva");
+        if (escala == null || await _context.ConfiguracionSistema.AnyAsync(c => c.Clave == "GESTION_ESCALA_" + codigo))
+        {
+            await CambiarEstadoConfiguracionAsync("GESTION_ESCALA_", codigo, "Inactiva");
+        }
         await _context.SaveChangesAsync();
         RegistrarAuditoria("Desactivar escala", "TiposEvaluacion", codigo, new { Codigo = codigo, Estado = "Inactiva" });
         await _context.SaveChangesAsync();
@@ -708,7 +715,7 @@ public class GestionAcademicaService
     private async Task GuardarConfiguracionAsync<T>(string prefijo, string codigo, T dto, bool guardarCambios = true)
     {
         var codigoFinal = string.IsNullOrWhiteSpace(codigo)
-            ? prefijo + (await _context.ConfiguracionSistema.CountAsync(c => c.Clave.StartsWith(prefijo)) + 1).ToString("000", CultureInfo.InvariantCulture)
+            ? (await _context.ConfiguracionSistema.CountAsync(c => c.Clave.StartsWith(prefijo)) + 1).ToString("000", CultureInfo.InvariantCulture)
             : codigo.Trim();
 
         var institucion = await ObtenerOCrearInstitucionAsync();
@@ -725,7 +732,12 @@ public class GestionAcademicaService
             _context.ConfiguracionSistema.Add(configuracion);
         }
 
-        configuracion.Valor = JsonSerializer.Serialize(dto);
+        var nodo = JsonSerializer.SerializeToNode(dto);
+        if (string.IsNullOrWhiteSpace(codigo) && nodo is JsonObject objeto)
+        {
+            objeto["Codigo"] = codigoFinal;
+        }
+        configuracion.Valor = nodo?.ToJsonString() ?? JsonSerializer.Serialize(dto);
         configuracion.Descripcion = "Gestión Académica";
         if (guardarCambios)
         {
