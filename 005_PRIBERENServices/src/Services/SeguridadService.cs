@@ -757,7 +757,6 @@ IF EXISTS (SELECT 1 FROM dbo.Permisos WHERE Codigo = @Codigo AND PermisoId <> @P
 
 UPDATE dbo.Permisos
 SET
-    Codigo = @Codigo,
     NombrePermiso = @NombrePermiso,
     Modulo = @Modulo,
     Descripcion = NULLIF(@Descripcion, ''),
