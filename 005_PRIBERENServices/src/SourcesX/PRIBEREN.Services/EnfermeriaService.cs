@@ -342,6 +342,7 @@ public sealed class EnfermeriaService
                 accion = alergia.EnfermeriaAlergiaId == 0 ? "Registrar alergia" : "Actualizar alergia existente";
             }
 
+            var estudianteAnteriorId = alergia.EstudianteId;
             alergia.EstudianteId = estudiante.EstudianteId;
             alergia.Nombre = nombre;
             alergia.Nivel = nivel;
@@ -351,6 +352,8 @@ public sealed class EnfermeriaService
 
             await _context.SaveChangesAsync();
             await SincronizarAlergiasExpedienteAsync(estudiante.EstudianteId);
+            if (estudianteAnteriorId != 0 && estudianteAnteriorId != estudiante.EstudianteId)
+                await SincronizarAlergiasExpedienteAsync(estudianteAnteriorId);
             AddAudit("EnfermeriaAlergias", accion, alergia.EnfermeriaAlergiaId, $"EstudianteId={estudiante.EstudianteId}; Alergia={nombre}; Nivel={nivel}");
             await _context.SaveChangesAsync();
             await transaction.CommitAsync();
@@ -473,7 +476,13 @@ public sealed class EnfermeriaService
     private async Task<Estudiante> ResolverEstudianteAsync(string? texto)
     {
         var valor = NursingIntegrityRules.RequireText(texto, nameof(texto), 250);
-        return await _context.Estudiantes.FirstOrDefaultAsync(e => e.Activo && (e.CodigoEstudiante == valor || e.Matricula == valor || (e.Nombres + " " + e.Apellidos) == valor))
+        var coincidencias = await _context.Estudiantes
+            .Where(e => e.Activo && (e.CodigoEstudiante == valor || e.Matricula == valor || (e.Nombres + " " + e.Apellidos) == valor))
+            .Take(2)
+            .ToListAsync();
+        if (coincidencias.Count > 1)
+            throw new InvalidOperationException("Existen varios estudiantes activos que coinciden con el valor indicado. Indique el código o la matrícula del estudiante.");
+        return coincidencias.FirstOrDefault()
             ?? throw new InvalidOperationException("El estudiante indicado no existe, está inactivo o el nombre no coincide exactamente. Selecciónelo desde Estudiantes.");
     }
 
