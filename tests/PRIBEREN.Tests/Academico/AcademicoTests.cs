@@ -91,6 +91,9 @@ public class AcademicoTests
         var docente = Assert.Single(await servicio.ObtenerTodosAsync());
         Assert.Equal("DOC-0001", docente.Codigo);
         Assert.Equal("Matemática", docente.Materia);
+
+        await servicio.GuardarAsync(new DocenteDto { Codigo = "DOC-0001", Nombres = "Rosa", Apellidos = "Díaz", Materia = "Lengua", Estado = "Activo" });
+        Assert.Equal(["DOC-0001", "DOC-0002"], context.Docentes.Select(d => d.CodigoDocente).OrderBy(c => c).ToArray());
     }
 
     [Fact]

@@ -43,12 +43,11 @@ namespace PRIBEREN.Services
                 var codigoValido = EntityCodeGenerator.IsSequentialCode("DOC-", dto.Codigo);
                 var docente = dto.DocenteId > 0
                     ? await _context.Docentes.FirstOrDefaultAsync(d => d.DocenteId == dto.DocenteId)
-                    : codigoValido
-                        ? await _context.Docentes.FirstOrDefaultAsync(d => d.CodigoDocente == dto.Codigo || d.Codigo == dto.Codigo)
-                        : null;
+                    : null;
                 if (docente == null)
                 {
-                    var codigo = codigoValido ? dto.Codigo.Trim() : await ObtenerSiguienteCodigoAsync();
+                    var codigoOcupado = codigoValido && await _context.Docentes.AnyAsync(d => d.CodigoDocente == dto.Codigo || d.Codigo == dto.Codigo);
+                    var codigo = codigoValido && !codigoOcupado ? dto.Codigo.Trim() : await ObtenerSiguienteCodigoAsync();
                     docente = new Docente { CodigoDocente = codigo, Codigo = codigo, FechaIngreso = DateTime.Today, FechaCreacion = DateTime.Now, Activo = true };
                     await _context.Docentes.AddAsync(docente);
                 }
