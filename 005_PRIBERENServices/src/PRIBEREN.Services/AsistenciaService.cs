@@ -265,7 +265,16 @@ public class AsistenciaService
             ? await _context.Estudiantes.FirstOrDefaultAsync(e => e.CodigoEstudiante == filtroCodigo)
             : null;
 
-        estudiante ??= await _context.Estudiantes.FirstOrDefaultAsync(e => e.Nombres + " " + e.Apellidos == filtroNombre);
+        if (estudiante == null)
+        {
+            var coincidencias = await _context.Estudiantes.Where(e => e.CodigoEstudiante == filtroNombre || e.Nombres + " " + e.Apellidos == filtroNombre).Take(2).ToListAsync();
+            if (coincidencias.Count > 1)
+            {
+                throw new InvalidOperationException("Existen varios estudiantes con ese nombre. Indique el código del estudiante.");
+            }
+
+            estudiante = coincidencias.FirstOrDefault();
+        }
 
         return estudiante ?? throw new InvalidOperationException("El estudiante indicado no existe. Regístrelo antes de gestionar su asistencia.");
     }

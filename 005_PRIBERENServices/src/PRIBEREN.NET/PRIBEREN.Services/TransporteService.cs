@@ -633,8 +633,16 @@ public sealed class TransporteService
     private async Task<Estudiante> ObtenerEstudianteRequeridoAsync(string value)
     {
         var normalized = TransportIntegrityRules.RequireText(value, nameof(value), 250);
-        return await _context.Estudiantes.FirstOrDefaultAsync(x =>
+        var matches = await _context.Estudiantes.Where(x =>
             x.Activo && (x.CodigoEstudiante == normalized || x.Nombres + " " + x.Apellidos == normalized))
+            .Take(2)
+            .ToListAsync();
+        if (matches.Count > 1)
+        {
+            throw new InvalidOperationException("Existen varios estudiantes activos con ese nombre. Indique el código del estudiante.");
+        }
+
+        return matches.FirstOrDefault()
             ?? throw new InvalidOperationException("El estudiante no existe o se encuentra inactivo.");
     }
 

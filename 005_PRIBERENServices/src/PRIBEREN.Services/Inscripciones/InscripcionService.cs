@@ -184,7 +184,10 @@ public class InscripcionService
         }
 
         var filtro = valor.Trim();
-        return await _context.Estudiantes.FirstOrDefaultAsync(e => e.CodigoEstudiante == filtro || (e.Nombres + " " + e.Apellidos) == filtro)
+        var coincidencias = await _context.Estudiantes.Where(e => e.CodigoEstudiante == filtro || (e.Nombres + " " + e.Apellidos) == filtro).Take(2).ToListAsync();
+        if (coincidencias.Count > 1)
+            throw new InvalidOperationException("Existen varios estudiantes con ese nombre. Indique el código del estudiante.");
+        return coincidencias.FirstOrDefault()
                ?? throw new InvalidOperationException("El estudiante indicado no existe. Regístrelo en Estudiantes antes de inscribirlo.");
     }
 
