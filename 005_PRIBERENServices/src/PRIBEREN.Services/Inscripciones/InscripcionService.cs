@@ -210,7 +210,7 @@ public class InscripcionService
         return periodo;
     }
 
-    private static int ObtenerAnioInicio(string periodoNombre, int anioPorDefecto)
+    internal static int ObtenerAnioInicio(string periodoNombre, int anioPorDefecto)
     {
         return periodoNombre.Length >= 4
                && int.TryParse(periodoNombre[..4], NumberStyles.None, CultureInfo.InvariantCulture, out var anio)

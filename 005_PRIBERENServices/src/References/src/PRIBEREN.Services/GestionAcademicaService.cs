@@ -576,8 +576,8 @@ public class GestionAcademicaService
         periodo = new PeriodoEscolar
         {
             Nombre = periodoNombre,
-            FechaInicio = new DateTime(DateTime.Today.Year, 8, 1),
-            FechaFin = new DateTime(DateTime.Today.Year + 1, 6, 30),
+            FechaInicio = new DateTime(InscripcionService.ObtenerAnioInicio(periodoNombre, DateTime.Today.Year), 8, 1),
+            FechaFin = new DateTime(InscripcionService.ObtenerAnioInicio(periodoNombre, DateTime.Today.Year) + 1, 6, 30),
             Activo = true
         };
         _context.PeriodosEscolares.Add(periodo);
