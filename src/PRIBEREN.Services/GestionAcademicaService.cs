@@ -92,7 +92,7 @@ public class GestionAcademicaService
             Estado = e.Descripcion == "Estado: Inactiva" ? "Inactiva" : e.Fecha.Date <= DateTime.Today ? "Publicada" : "Borrador"
         }).ToList();
 
-        var gye = cursoMaterias.Select((cm, index) => new GestionCompetenciaDto
+        var competenciasGeneradas = cursoMaterias.Select((cm, index) => new GestionCompetenciaDto
         {
             Codigo = $"COM-{index + 1:000}",
             Nombre = $"Competencia de {cm.Materia?.Nombre ?? "Materia"}",
@@ -100,9 +100,9 @@ public class GestionAcademicaService
             Area = cm.Materia?.Nombre ?? string.Empty,
             Estado = "Activa"
         }).ToList();
-        var competencias = competenciasGuardadas.Count > 0 ? competenciasGuardadas : gye;
+        var competencias = competenciasGuardadas.Count > 0 ? competenciasGuardadas : competenciasGeneradas;
 
-        var gyh = competencias.Select((c, index) => new GestionIndicadorDto
+        var indicadoresGenerados = competencias.Select((c, index) => new GestionIndicadorDto
         {
             Codigo = $"IND-{index + 1:000}",
             Competencia = c.Nombre,
@@ -110,7 +110,7 @@ public class GestionAcademicaService
             NivelLogro = index % 2 == 0 ? "Logrado" : "En Proceso",
             Estado = "Activo"
         }).ToList();
-        var indicadores = indicadoresGuardados.Count > 0 ? indicadoresGuardados : gyh;
+        var indicadores = indicadoresGuardados.Count > 0 ? indicadoresGuardados : indicadoresGenerados;
 
         var docentesActivos = await _context.Docentes
             .AsNoTracking()
