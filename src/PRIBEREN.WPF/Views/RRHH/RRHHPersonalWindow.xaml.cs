@@ -66,14 +66,7 @@ public partial class RRHHPersonalWindow : Window
         Loaded += async (_, _) =>
         {
             await CargarDatosDesdeBaseAsync();
-            try
-            {
-                await PrepararNuevoEmpleadoAsync();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(App.UserSafeError(ex, "Operation"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
+            await PrepararNuevoEmpleadoAsync();
         };
     }
 
@@ -224,7 +217,14 @@ public partial class RRHHPersonalWindow : Window
 
     private async Task PrepararNuevoEmpleadoAsync()
     {
-        TxtEmpCodigo.Text = await _empleadoService.ObtenerSiguienteCodigoAsync();
+        try
+        {
+            TxtEmpCodigo.Text = await _empleadoService.ObtenerSiguienteCodigoAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(App.UserSafeError(ex, "Operation"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private static string ComboTexto(ComboBox combo) => FormHelper.GetComboText(combo);
@@ -371,14 +371,7 @@ public partial class RRHHPersonalWindow : Window
 
     private async void BtnEmpLimpiar_Click(object sender, RoutedEventArgs e)
     {
-        try
-        {
-            await PrepararNuevoEmpleadoAsync();
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(App.UserSafeError(ex, "Operation"), "PRIBEREN Enterprise", MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
+        await PrepararNuevoEmpleadoAsync();
         TxtEmpNombres.Clear();
         TxtEmpApellidos.Clear();
         TxtEmpCedula.Clear();
@@ -515,10 +508,8 @@ public partial class RRHHPersonalWindow : Window
         if (!ValidarDecimal(TxtConSalarioForm, "Debe ingresar un salario válido.", out var salario)) return;
 
         var empleadoNombre = CmbConEmpleado.SelectedItem?.ToString() ?? string.Empty;
-        var empleadoIndice = CmbConEmpleado.SelectedIndex;
-        var empleadoId = empleadoIndice >= 0 && empleadoIndice < _empleados.Count && _empleados[empleadoIndice].Nombre == empleadoNombre
-            ? _empleados[empleadoIndice].EmpleadoId
-            : _empleados.FirstOrDefault(x => x.Nombre == empleadoNombre)?.EmpleadoId ?? 0;
+        var seleccionado = _empleados.ElementAtOrDefault(CmbConEmpleado.SelectedIndex);
+        var empleadoId = (seleccionado?.Nombre == empleadoNombre ? seleccionado : _empleados.FirstOrDefault(x => x.Nombre == empleadoNombre))?.EmpleadoId ?? 0;
 
         if (empleadoId <= 0)
         {
