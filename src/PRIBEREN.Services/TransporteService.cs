@@ -189,11 +189,9 @@ public sealed class TransporteService
             var asignadosEnRutas = await _context.RutaEstudiantes.CountAsync(
                 x => x.Activo && x.Ruta != null && x.Ruta.VehiculoId == dto.VehiculoId && x.Ruta.Activo);
             TransportIntegrityRules.ValidateCapacity(dto.Capacidad, asignadosEnRutas);
-            if (estado == "Inactivo" && dto.VehiculoId > 0 &&
-                await _context.Rutas.AnyAsync(x => x.VehiculoId == vehiculo.VehiculoId && x.Activo))
+            if (estado == "Inactivo" && dto.VehiculoId > 0)
             {
-                throw new InvalidOperationException(
-                    "Desactive o reasigne primero las rutas activas que utilizan este vehículo.");
+                await ValidarVehiculoSinRutasActivasAsync(vehiculo.VehiculoId);
             }
             vehiculo.Placa = placa;
             vehiculo.Marca = tipo;
@@ -224,11 +222,7 @@ public sealed class TransporteService
         {
             var vehiculo = await _context.Vehiculos.FirstOrDefaultAsync(x => x.VehiculoId == vehiculoId)
                 ?? throw new InvalidOperationException("El vehículo seleccionado no existe.");
-            if (await _context.Rutas.AnyAsync(x => x.VehiculoId == vehiculoId && x.Activo))
-            {
-                throw new InvalidOperationException(
-                    "Desactive o reasigne primero las rutas activas que utilizan este vehículo.");
-            }
+            await ValidarVehiculoSinRutasActivasAsync(vehiculoId);
 
             vehiculo.Activo = false;
             vehiculo.Estado = "Inactivo";
@@ -280,11 +274,9 @@ public sealed class TransporteService
                 accion = "Registrar conductor";
             }
 
-            if (!activo && dto.ChoferId > 0 &&
-                await _context.Rutas.AnyAsync(x => x.ChoferId == chofer.ChoferId && x.Activo))
+            if (!activo && dto.ChoferId > 0)
             {
-                throw new InvalidOperationException(
-                    "Desactive o reasigne primero las rutas activas del conductor.");
+                await ValidarConductorSinRutasActivasAsync(chofer.ChoferId);
             }
 
             chofer.NombreCompleto = nombre;
@@ -314,11 +306,7 @@ public sealed class TransporteService
         {
             var chofer = await _context.Choferes.FirstOrDefaultAsync(x => x.ChoferId == choferId)
                 ?? throw new InvalidOperationException("El conductor seleccionado no existe.");
-            if (await _context.Rutas.AnyAsync(x => x.ChoferId == choferId && x.Activo))
-            {
-                throw new InvalidOperationException(
-                    "Desactive o reasigne primero las rutas activas del conductor.");
-            }
+            await ValidarConductorSinRutasActivasAsync(choferId);
 
             chofer.Activo = false;
             AddAudit("Choferes", "Desactivar conductor", chofer.ChoferId,
@@ -628,6 +616,24 @@ public sealed class TransporteService
         }
 
         return route;
+    }
+
+    private async Task ValidarVehiculoSinRutasActivasAsync(int vehiculoId)
+    {
+        if (await _context.Rutas.AnyAsync(x => x.VehiculoId == vehiculoId && x.Activo))
+        {
+            throw new InvalidOperationException(
+                "Desactive o reasigne primero las rutas activas que utilizan este vehículo.");
+        }
+    }
+
+    private async Task ValidarConductorSinRutasActivasAsync(int choferId)
+    {
+        if (await _context.Rutas.AnyAsync(x => x.ChoferId == choferId && x.Activo))
+        {
+            throw new InvalidOperationException(
+                "Desactive o reasigne primero las rutas activas del conductor.");
+        }
     }
 
     private async Task<Estudiante> ObtenerEstudianteRequeridoAsync(string value)
