@@ -212,13 +212,14 @@ public class AsistenciaService
         var estudiantes = await _context.Estudiantes.Where(e => e.Activo).ToListAsync();
         var curso = await ObtenerOCrearCursoAsync("Curso General");
 
+        var conRegistroEnOtroCurso = await _context.AsistenciaEstudiantes
+            .Where(a => a.CursoId != curso.CursoId && a.Fecha.Date == fecha.Date)
+            .Select(a => a.EstudianteId)
+            .ToListAsync();
+
         foreach (var estudiante in estudiantes)
         {
-            var tieneOtroRegistro = await _context.AsistenciaEstudiantes.AnyAsync(a =>
-                a.EstudianteId == estudiante.EstudianteId &&
-                a.CursoId != curso.CursoId &&
-                a.Fecha.Date == fecha.Date);
-            if (tieneOtroRegistro)
+            if (conRegistroEnOtroCurso.Contains(estudiante.EstudianteId))
             {
                 continue;
             }
