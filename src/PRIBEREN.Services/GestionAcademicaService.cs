@@ -573,11 +573,12 @@ public class GestionAcademicaService
             return periodo;
         }
 
+        var anioInicio = InscripcionService.ObtenerAnioInicio(periodoNombre, DateTime.Today.Year);
         periodo = new PeriodoEscolar
         {
             Nombre = periodoNombre,
-            FechaInicio = new DateTime(InscripcionService.ObtenerAnioInicio(periodoNombre, DateTime.Today.Year), 8, 1),
-            FechaFin = new DateTime(InscripcionService.ObtenerAnioInicio(periodoNombre, DateTime.Today.Year) + 1, 6, 30),
+            FechaInicio = new DateTime(anioInicio, 8, 1),
+            FechaFin = new DateTime(anioInicio + 1, 6, 30),
             Activo = true
         };
         _context.PeriodosEscolares.Add(periodo);

@@ -198,11 +198,12 @@ public class InscripcionService
         var periodo = await _context.PeriodosEscolares.FirstOrDefaultAsync(p => p.Nombre == periodoNombre);
         if (periodo != null) return periodo;
 
+        var anioInicio = ObtenerAnioInicio(periodoNombre, anioActual);
         periodo = new PeriodoEscolar
         {
             Nombre = periodoNombre,
-            FechaInicio = new DateTime(ObtenerAnioInicio(periodoNombre, anioActual), 8, 1),
-            FechaFin = new DateTime(ObtenerAnioInicio(periodoNombre, anioActual) + 1, 6, 30),
+            FechaInicio = new DateTime(anioInicio, 8, 1),
+            FechaFin = new DateTime(anioInicio + 1, 6, 30),
             Activo = true
         };
         _context.PeriodosEscolares.Add(periodo);
