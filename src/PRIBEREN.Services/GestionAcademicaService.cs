@@ -168,7 +168,7 @@ public class GestionAcademicaService
         {
             var cursoMateria = await ObtenerOCrearCursoMateriaAsync(dto.Codigo, dto.Grado, dto.Materia, dto.Docente, string.Empty);
             cursoMateria.Activo = dto.Estado.Equals("Activo", StringComparison.OrdinalIgnoreCase);
-            cursoMateria.Materia!.Descripcion = MezclarMeta(cursoMateria.Materia.Descripcion, new Dictionary<string, string>
+            cursoMateria.Descripcion = MezclarMeta(cursoMateria.Descripcion ?? cursoMateria.Materia!.Descripcion, new Dictionary<string, string>
             {
                 ["Dia"] = dto.Dia,
                 ["Hora"] = dto.Hora,
@@ -216,7 +216,7 @@ public class GestionAcademicaService
             var cursoMateria = await ObtenerOCrearCursoMateriaAsync(dto.Codigo, string.Empty, dto.Materia, dto.Docente, ExtraerId(dto.Codigo) > 0 ? string.Empty : dto.Periodo);
             cursoMateria.Activo = dto.Estado.Equals("Activa", StringComparison.OrdinalIgnoreCase)
                 || dto.Estado.Equals("Activo", StringComparison.OrdinalIgnoreCase);
-            cursoMateria.Materia!.Descripcion = MezclarMeta(cursoMateria.Materia.Descripcion, new Dictionary<string, string>
+            cursoMateria.Descripcion = MezclarMeta(cursoMateria.Descripcion ?? cursoMateria.Materia!.Descripcion, new Dictionary<string, string>
             {
                 ["Horas"] = Math.Max(1, dto.HorasSemanales).ToString(CultureInfo.InvariantCulture)
             });
@@ -814,7 +814,7 @@ public class GestionAcademicaService
 
     private static string LeerMeta(CursoMateria cursoMateria, string clave, string valorDefecto)
     {
-        var descripcion = cursoMateria.Materia?.Descripcion;
+        var descripcion = cursoMateria.Descripcion ?? cursoMateria.Materia?.Descripcion;
         if (string.IsNullOrWhiteSpace(descripcion))
         {
             return valorDefecto;

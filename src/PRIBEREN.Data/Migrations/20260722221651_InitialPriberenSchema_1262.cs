@@ -1899,6 +1899,7 @@ public partial class InitialPriberenSchema_1262 : Migration
                 CursoId = table.Column<int>(type: "int", nullable: false),
                 MateriaId = table.Column<int>(type: "int", nullable: false),
                 DocenteId = table.Column<int>(type: "int", nullable: true),
+                Descripcion = table.Column<string>(type: "nvarchar(max)", nullable: true),
                 Activo = table.Column<bool>(type: "bit", nullable: false)
             },
             constraints: table =>

@@ -40,6 +40,16 @@ public class GestionAcademicaTests
         await servicio.DesactivarCursoMateriaAsync(asignacion.Codigo);
         Assert.Equal("Inactiva", Assert.Single((await servicio.ObtenerAsync()).Asignaciones).Estado);
         await Assert.ThrowsAsync<InvalidOperationException>(() => servicio.DesactivarCursoMateriaAsync("ASG-999"));
+
+        // El horario de un curso no cambia el de otro curso con la misma materia.
+        await servicio.GuardarAsignacionAsync(new GestionAsignacionDto
+        {
+            Docente = "Pedro Marte", Materia = "Matemática", Grado = "1ro B", AnoEscolar = "2026-2027", Estado = "Activa"
+        });
+        var horarios = (await servicio.ObtenerAsync()).Horarios;
+        horarios[0].Dia = "Viernes";
+        await servicio.GuardarHorarioAsync(horarios[0]);
+        Assert.Equal(["Viernes", horarios[1].Dia], (await servicio.ObtenerAsync()).Horarios.Select(h => h.Dia));
     }
 
     [Fact]

@@ -6,6 +6,7 @@ public class CursoMateria
     public int CursoId { get; set; }
     public int MateriaId { get; set; }
     public int? DocenteId { get; set; }
+    public string? Descripcion { get; set; }
     public bool Activo { get; set; } = true;
 
     public Curso? Curso { get; set; }
