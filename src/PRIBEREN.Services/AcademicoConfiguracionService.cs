@@ -101,6 +101,7 @@ public class AcademicoConfiguracionService
             {
                 Codigo = "SEC-" + s.SeccionId.ToString("0000", CultureInfo.InvariantCulture),
                 Grado = s.Grado?.Nombre ?? string.Empty,
+                GradoCodigo = "GRA-" + s.GradoId.ToString("0000", CultureInfo.InvariantCulture),
                 Nombre = s.Nombre,
                 Aula = "A-" + s.SeccionId.ToString("000", CultureInfo.InvariantCulture),
                 Capacidad = s.Capacidad
@@ -542,8 +543,11 @@ public class AcademicoConfiguracionService
            ?? throw new InvalidOperationException($"No existe el nivel academico '{nombre}' en PRIBEREN_DB.");
 
     private async Task<Grado> ObtenerGradoAsync(string nombre)
-        => await _context.Grados.FirstOrDefaultAsync(g => g.Nombre == nombre)
+    {
+        var id = nombre.StartsWith("GRA-", StringComparison.OrdinalIgnoreCase) ? ExtraerId(nombre) : 0;
+        return await _context.Grados.FirstOrDefaultAsync(g => id > 0 ? g.GradoId == id : g.Nombre == nombre)
            ?? throw new InvalidOperationException($"No existe el grado '{nombre}' en PRIBEREN_DB.");
+    }
 
     private static int ExtraerId(string? codigo)
     {

@@ -31,6 +31,7 @@ public class AcademicoSeccionDto
 {
     public string Codigo { get; set; } = string.Empty;
     public string Grado { get; set; } = string.Empty;
+    public string GradoCodigo { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
     public string Aula { get; set; } = string.Empty;
     public int Capacidad { get; set; }

@@ -120,6 +120,13 @@ public class AcademicoTests
 
         await servicio.CerrarPeriodoEscolarAsync(dto.Periodos[0].Codigo);
         Assert.Equal("Cerrado", (await servicio.ObtenerAsync()).Periodos[0].Estado);
+
+        // Con "1ro" en dos niveles, la sección va al grado elegido por su código.
+        await servicio.GuardarNivelAsync("", "Secundaria", "Segundo ciclo", "Activo");
+        await servicio.GuardarGradoAsync("", "Secundaria", "1ro", 30, "Activo");
+        var gradoSecundaria = (await servicio.ObtenerAsync()).Grados.Single(g => g.Nivel == "Secundaria").Codigo;
+        await servicio.GuardarSeccionAsync("", gradoSecundaria, "C", "A-103", 30);
+        Assert.Equal(gradoSecundaria, (await servicio.ObtenerAsync()).Secciones.Single(s => s.Nombre == "C").GradoCodigo);
     }
 
     [Fact]

@@ -47,6 +47,7 @@ namespace PRIBEREN.WPF.Views.Configuracion
     {
         public string Codigo { get; set; } = string.Empty;
         public string Grado { get; set; } = string.Empty;
+        public string GradoCodigo { get; set; } = string.Empty;
         public string Nombre { get; set; } = string.Empty;
         public string Aula { get; set; } = string.Empty;
         public int Capacidad { get; set; }

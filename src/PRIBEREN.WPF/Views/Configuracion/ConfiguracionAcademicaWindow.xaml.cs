@@ -132,6 +132,7 @@ namespace PRIBEREN.WPF.Views.Configuracion
                 {
                     Codigo = s.Codigo,
                     Grado = s.Grado,
+                    GradoCodigo = s.GradoCodigo,
                     Nombre = s.Nombre,
                     Aula = s.Aula,
                     Capacidad = s.Capacidad
@@ -331,6 +332,10 @@ namespace PRIBEREN.WPF.Views.Configuracion
             TxtSeccionAula.Text = seleccionado.Aula;
             TxtSeccionCapacidad.Text = seleccionado.Capacidad.ToString(CultureInfo.CurrentCulture);
             SeleccionarComboPorTexto(CmbSeccionGrado, seleccionado.Grado);
+            if (_grados.FirstOrDefault(g => g.Codigo == seleccionado.GradoCodigo) is AcademicoGradoItem grado)
+            {
+                CmbSeccionGrado.SelectedIndex = _grados.IndexOf(grado);
+            }
         }
 
         private void DgMaterias_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -687,7 +692,7 @@ namespace PRIBEREN.WPF.Views.Configuracion
             }
             else
             {
-                await _academicoService.GuardarSeccionAsync(TxtSeccionCodigo.Text.Trim(), CmbSeccionGrado.Text, TxtSeccionNombre.Text.Trim(), TxtSeccionAula.Text.Trim(), capacidad);
+                await _academicoService.GuardarSeccionAsync(TxtSeccionCodigo.Text.Trim(), CmbSeccionGrado.SelectedIndex >= 0 ? _grados[CmbSeccionGrado.SelectedIndex].Codigo : CmbSeccionGrado.Text, TxtSeccionNombre.Text.Trim(), TxtSeccionAula.Text.Trim(), capacidad);
             }
 
             BtnLimpiarSeccion_Click(sender, e);
