@@ -19,6 +19,9 @@ public partial class PriberenDbContext
             entity.Property(x => x.Estado).HasMaxLength(30);
             entity.Property(x => x.Observaciones).HasMaxLength(1000);
             entity.Property(x => x.MotivoAnulacion).HasMaxLength(500);
+            entity.Property(x => x.MetodoPago).HasMaxLength(30);
+            entity.Property(x => x.ReferenciaPago).HasMaxLength(100);
+            entity.Property(x => x.ObservacionPago).HasMaxLength(500);
             entity.Property(x => x.TotalBruto).HasPrecision(18, 2);
             entity.Property(x => x.TotalDescuentos).HasPrecision(18, 2);
             entity.Property(x => x.TotalDeducciones).HasPrecision(18, 2);

@@ -1114,6 +1114,10 @@ public partial class InitialPriberenSchema_1262 : Migration
                 FechaProcesamientoUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
                 FechaAnulacionUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
                 MotivoAnulacion = table.Column<string>(type: "nvarchar(500)", maxLength: 500, nullable: true),
+                FechaPago = table.Column<DateTime>(type: "datetime2", nullable: true),
+                MetodoPago = table.Column<string>(type: "nvarchar(30)", maxLength: 30, nullable: true),
+                ReferenciaPago = table.Column<string>(type: "nvarchar(100)", maxLength: 100, nullable: true),
+                ObservacionPago = table.Column<string>(type: "nvarchar(500)", maxLength: 500, nullable: true),
                 RowVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: true)
             },
             constraints: table =>

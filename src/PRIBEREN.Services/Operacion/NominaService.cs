@@ -287,7 +287,7 @@ public sealed class NominaService
         }
     }
 
-    public async Task<bool> ProcesarNominaAsync(int nominaId)
+    public async Task<bool> ProcesarNominaAsync(int nominaId, DateTime? fechaPago = null, string? metodoPago = null, string? referenciaPago = null, string? observacionPago = null)
     {
         DemandWrite();
         await using var transaction = await _context.Database.BeginTransactionAsync(IsolationLevel.Serializable);
@@ -312,6 +312,10 @@ public sealed class NominaService
             nomina.Estado = "Procesada";
             nomina.UsuarioProcesoId = _session.UsuarioId;
             nomina.FechaProcesamientoUtc = DateTime.UtcNow;
+            nomina.FechaPago = fechaPago;
+            nomina.MetodoPago = metodoPago;
+            nomina.ReferenciaPago = referenciaPago;
+            nomina.ObservacionPago = observacionPago;
 
             AddAudit(
                 "Nominas",

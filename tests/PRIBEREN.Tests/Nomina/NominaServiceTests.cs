@@ -53,9 +53,10 @@ public class NominaServiceTests
             (nomina.TotalBruto, nomina.TotalDescuentos, nomina.TotalNeto));
         Assert.Equal(nomina.TotalNeto, await service.TotalNetoPeriodoAsync(Inicio, Fin));
 
-        Assert.True(await service.ProcesarNominaAsync(nomina.NominaId));
+        Assert.True(await service.ProcesarNominaAsync(nomina.NominaId, Fin, "Cheque", "CHK-0042", "Pago de septiembre"));
         nomina = (await service.ObtenerPorIdAsync(nomina.NominaId))!;
         Assert.Equal((true, "Procesada"), (nomina.Procesada, nomina.Estado));
+        Assert.Equal((Fin, "Cheque", "CHK-0042", "Pago de septiembre"), (nomina.FechaPago, nomina.MetodoPago, nomina.ReferenciaPago, nomina.ObservacionPago));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.ActualizarDetalleAsync(ana.NominaDetalleId, 0m, 0m, 0m, 0m));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.GenerarNominaGeneralAsync(Inicio, Fin));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.GenerarNominaGeneralAsync(Inicio.AddDays(14), Fin.AddDays(14)));

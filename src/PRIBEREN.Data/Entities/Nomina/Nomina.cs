@@ -23,6 +23,10 @@ public class Nomina
     public DateTime? FechaProcesamientoUtc { get; set; }
     public DateTime? FechaAnulacionUtc { get; set; }
     public string? MotivoAnulacion { get; set; }
+    public DateTime? FechaPago { get; set; }
+    public string? MetodoPago { get; set; }
+    public string? ReferenciaPago { get; set; }
+    public string? ObservacionPago { get; set; }
     public byte[]? RowVersion { get; set; }
 
     public ICollection<NominaDetalle> Detalles { get; set; } = new List<NominaDetalle>();

@@ -154,20 +154,20 @@ public partial class NominaProcesosWindow : Window
         }
 
         _pagos = new ObservableCollection<NominaPagoProcesoItem>(
-            _nominasDisponibles
+            nominas
                 .Where(n => n.Procesada)
                 .Select((n, index) => new NominaPagoProcesoItem
                 {
                     PagoId = index + 1,
                     NominaId = n.NominaId,
                     NumeroNomina = n.NumeroNomina,
-                    Periodo = n.Periodo,
-                    FechaPago = DateTime.Today,
-                    MetodoPago = "Transferencia",
-                    Referencia = $"PROC-{n.NominaId:0000}",
-                    Monto = n.Monto,
+                    Periodo = $"{n.PeriodoInicio:dd/MM/yyyy} - {n.PeriodoFin:dd/MM/yyyy}",
+                    FechaPago = n.FechaPago ?? n.FechaProcesamientoUtc?.ToLocalTime() ?? n.FechaGeneracion,
+                    MetodoPago = n.MetodoPago ?? string.Empty,
+                    Referencia = n.ReferenciaPago ?? string.Empty,
+                    Monto = n.TotalNeto,
                     Estado = "Pagado",
-                    Observacion = "Nómina procesada en PRIBEREN_DB."
+                    Observacion = n.ObservacionPago ?? string.Empty
                 }));
     }
 
@@ -362,7 +362,7 @@ public partial class NominaProcesosWindow : Window
 
         try
         {
-            await _nominaService.ProcesarNominaAsync(nomina.NominaId);
+            await _nominaService.ProcesarNominaAsync(nomina.NominaId, DpPagoFecha.SelectedDate ?? DateTime.Today, ObtenerCombo(CmbPagoMetodo), TxtPagoReferencia.Text.Trim(), TxtPagoObservacion.Text.Trim());
 
             await CargarNominasAsync();
             AplicarFiltroPagos();
