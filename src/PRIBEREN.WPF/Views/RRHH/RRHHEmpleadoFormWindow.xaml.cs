@@ -101,6 +101,7 @@ public partial class RRHHEmpleadoFormWindow : Window
         TxtApellidos.Text = apellidos;
         TxtTelefono.Text = empleado.Telefono;
         TxtCorreo.Text = empleado.Correo;
+        TxtSalario.Text = empleado.SalarioBase.ToString("N2", CultureInfo.InvariantCulture);
 
         CmbDepartamento.SelectedItem = empleado.Departamento;
         CmbCargo.SelectedItem = empleado.Cargo;
@@ -126,6 +127,7 @@ public partial class RRHHEmpleadoFormWindow : Window
             Cargo = CmbCargo.SelectedItem?.ToString() ?? string.Empty,
             Telefono = TxtTelefono.Text.Trim(),
             Correo = TxtCorreo.Text.Trim(),
+            SalarioBase = decimal.TryParse(TxtSalario.Text.Trim().Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var salario) ? salario : 0m,
             Estado = ObtenerComboTexto(CmbEstado)
         };
 
