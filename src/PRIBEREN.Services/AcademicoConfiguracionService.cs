@@ -68,7 +68,7 @@ public class AcademicoConfiguracionService
             {
                 Codigo = "ESC-" + p.PeriodoEscolarId.ToString("0000", CultureInfo.InvariantCulture),
                 Nombre = p.Nombre,
-                Tipo = "Año Escolar",
+                Tipo = p.Tipo,
                 FechaInicio = p.FechaInicio,
                 FechaFin = p.FechaFin,
                 Estado = p.Cerrado ? "Cerrado" : p.Activo ? "Activo" : "Proximo"
@@ -186,7 +186,7 @@ public class AcademicoConfiguracionService
             : 0;
     }
 
-    public async Task GuardarPeriodoEscolarAsync(string codigo, string nombre, DateTime fechaInicio, DateTime fechaFin, string estado)
+    public async Task GuardarPeriodoEscolarAsync(string codigo, string nombre, DateTime fechaInicio, DateTime fechaFin, string estado, string? tipo = null)
     {
         DemandWrite();
 
@@ -202,6 +202,7 @@ public class AcademicoConfiguracionService
         }
 
         periodo.Nombre = nombre.Trim();
+        periodo.Tipo = tipo ?? periodo.Tipo;
         periodo.FechaInicio = fechaInicio;
         periodo.FechaFin = fechaFin;
         periodo.Activo = estado.Equals("Activo", StringComparison.OrdinalIgnoreCase)
@@ -215,6 +216,7 @@ public class AcademicoConfiguracionService
             {
                 periodo.PeriodoEscolarId,
                 periodo.Nombre,
+                periodo.Tipo,
                 periodo.FechaInicio,
                 periodo.FechaFin,
                 periodo.Activo,

@@ -418,6 +418,7 @@ public partial class InitialPriberenSchema_1262 : Migration
                 PeriodoEscolarId = table.Column<int>(type: "int", nullable: false)
                     .Annotation("SqlServer:Identity", "1, 1"),
                 Nombre = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                Tipo = table.Column<string>(type: "nvarchar(max)", nullable: false),
                 FechaInicio = table.Column<DateTime>(type: "datetime2", nullable: false),
                 FechaFin = table.Column<DateTime>(type: "datetime2", nullable: false),
                 Activo = table.Column<bool>(type: "bit", nullable: false),

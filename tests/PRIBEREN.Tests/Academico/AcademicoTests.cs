@@ -103,14 +103,14 @@ public class AcademicoTests
         var (context, permisos, sesion) = Abrir(db);
         var servicio = new AcademicoConfiguracionService(context, new WriteAccessGuard(), permisos, sesion);
 
-        await servicio.GuardarPeriodoEscolarAsync("", "2026-2027", new DateTime(2026, 8, 1), new DateTime(2027, 6, 30), "Activo");
+        await servicio.GuardarPeriodoEscolarAsync("", "2026-2027", new DateTime(2026, 8, 1), new DateTime(2027, 6, 30), "Activo", "Evaluación");
         await servicio.GuardarNivelAsync("", "Primaria", "Primer ciclo", "Activo");
         await servicio.GuardarGradoAsync("", "Primaria", "1ro", 25, "Activo");
         await servicio.GuardarSeccionAsync("", "1ro", "B", "A-102", 20);
         await servicio.GuardarMateriaAsync("Automático", "Lengua", "Primaria", 5, "Activo");
 
         var dto = await servicio.ObtenerAsync();
-        Assert.Equal("Activo", Assert.Single(dto.Periodos).Estado);
+        Assert.Equal(("Evaluación", "Activo"), (Assert.Single(dto.Periodos).Tipo, dto.Periodos[0].Estado));
         Assert.Equal("Primer ciclo", Assert.Single(dto.Niveles).Descripcion);
         Assert.Equal(45, Assert.Single(dto.Grados).Capacidad); // sección A creada con el grado + sección B
         Assert.Equal(["A", "B"], dto.Secciones.Select(s => s.Nombre));

@@ -483,7 +483,7 @@ namespace PRIBEREN.WPF.Views.Configuracion
             }
             else
             {
-                await _academicoService.GuardarPeriodoEscolarAsync(TxtPeriodoCodigo.Text.Trim(), TxtPeriodoNombre.Text.Trim(), DpPeriodoInicio.SelectedDate.Value, DpPeriodoFin.SelectedDate.Value, ComboTexto(CmbPeriodoEstado));
+                await _academicoService.GuardarPeriodoEscolarAsync(TxtPeriodoCodigo.Text.Trim(), TxtPeriodoNombre.Text.Trim(), DpPeriodoInicio.SelectedDate.Value, DpPeriodoFin.SelectedDate.Value, ComboTexto(CmbPeriodoEstado), ComboTexto(CmbPeriodoTipo));
             }
 
             BtnLimpiarPeriodo_Click(sender, e);
