@@ -103,7 +103,7 @@ public class AcademicoConfiguracionService
                 Grado = s.Grado?.Nombre ?? string.Empty,
                 GradoCodigo = "GRA-" + s.GradoId.ToString("0000", CultureInfo.InvariantCulture),
                 Nombre = s.Nombre,
-                Aula = "A-" + s.SeccionId.ToString("000", CultureInfo.InvariantCulture),
+                Aula = s.Aula ?? "A-" + s.SeccionId.ToString("000", CultureInfo.InvariantCulture),
                 Capacidad = s.Capacidad
             })
             .ToList();
@@ -331,6 +331,7 @@ public class AcademicoConfiguracionService
 
         seccion.GradoId = grado.GradoId;
         seccion.Nombre = nombre.Trim();
+        seccion.Aula = aula.Trim();
         seccion.Capacidad = Math.Max(1, capacidad);
 
         await _context.SaveChangesAsync();

@@ -1228,6 +1228,7 @@ public partial class InitialPriberenSchema_1262 : Migration
                     .Annotation("SqlServer:Identity", "1, 1"),
                 GradoId = table.Column<int>(type: "int", nullable: false),
                 Nombre = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                Aula = table.Column<string>(type: "nvarchar(max)", nullable: true),
                 Capacidad = table.Column<int>(type: "int", nullable: false),
                 Activo = table.Column<bool>(type: "bit", nullable: false)
             },

@@ -126,7 +126,8 @@ public class AcademicoTests
         await servicio.GuardarGradoAsync("", "Secundaria", "1ro", 30, "Activo");
         var gradoSecundaria = (await servicio.ObtenerAsync()).Grados.Single(g => g.Nivel == "Secundaria").Codigo;
         await servicio.GuardarSeccionAsync("", gradoSecundaria, "C", "A-103", 30);
-        Assert.Equal(gradoSecundaria, (await servicio.ObtenerAsync()).Secciones.Single(s => s.Nombre == "C").GradoCodigo);
+        var seccionC = (await servicio.ObtenerAsync()).Secciones.Single(s => s.Nombre == "C");
+        Assert.Equal((gradoSecundaria, "A-103"), (seccionC.GradoCodigo, seccionC.Aula));
     }
 
     [Fact]

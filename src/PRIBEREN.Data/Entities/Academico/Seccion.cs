@@ -5,6 +5,7 @@ public class Seccion
     public int SeccionId { get; set; }
     public int GradoId { get; set; }
     public string Nombre { get; set; } = string.Empty;
+    public string? Aula { get; set; }
     public int Capacidad { get; set; }
     public bool Activo { get; set; } = true;
 
