@@ -331,10 +331,13 @@ namespace PRIBEREN.WPF.Views.Configuracion
             TxtSeccionNombre.Text = seleccionado.Nombre;
             TxtSeccionAula.Text = seleccionado.Aula;
             TxtSeccionCapacidad.Text = seleccionado.Capacidad.ToString(CultureInfo.CurrentCulture);
-            SeleccionarComboPorTexto(CmbSeccionGrado, seleccionado.Grado);
             if (_grados.FirstOrDefault(g => g.Codigo == seleccionado.GradoCodigo) is AcademicoGradoItem grado)
             {
                 CmbSeccionGrado.SelectedIndex = _grados.IndexOf(grado);
+            }
+            else
+            {
+                SeleccionarComboPorTexto(CmbSeccionGrado, seleccionado.Grado);
             }
         }
 
